@@ -3,7 +3,6 @@ using System.Xml.Serialization;
 using System.Data.SqlClient;
 using PublicUtil;
 using CustomXmlSerialization;
-using Utilities;
 
 namespace DbUtil
 {

@@ -63,7 +63,7 @@ namespace ProcessUtil
                 strKey = strKey.Trim();
                 if (!String.IsNullOrEmpty(strKey))
                 {
-                    PublicUtil.MessageCenter.WriteLog(strKey, PublicUtil.MessageLevel.Info);
+                    PublicUtil.MessageCenter.WriteLog(strKey, PublicUtil.MessageCenter.LOGLEVEL_INFO);
                     // If the mapping can't be opened, the error is logged and dictionary stays
                     // null, so the worker falls back to waiting on the parent.
                     MemoryMappedFile mmf_Key = MemoryMappedFile.OpenExisting(strKey, MemoryMappedFileRights.Read);
@@ -90,7 +90,7 @@ namespace ProcessUtil
             }
             catch (Exception exp)
             {
-                PublicUtil.MessageCenter.WriteLog(exp.Message + exp.StackTrace, MessageLevel.Error);
+                PublicUtil.MessageCenter.WriteLog(exp.Message + exp.StackTrace, MessageCenter.LOGLEVEL_ERROR);
             }
 
             bool bSucceeded = false;
@@ -99,14 +99,14 @@ namespace ProcessUtil
             List<string> listParams = new List<string>();
             try
             {
-                PublicUtil.MessageCenter.WriteLog(MessageLevel.Info, "Waiting Parameters");
+                PublicUtil.MessageCenter.WriteLog(MessageCenter.LOGLEVEL_INFO, "Waiting Parameters");
                 // Parameters read from shared memory take precedence. The 10 s wait on the parent
                 // is used only when none were read.
                 if (dictionary != null && dictionary.Count > 0)
                 {
                     if (!_CHANNEL.GetParametersFromShm(dictionary, ref listParams))
                     {
-                        PublicUtil.MessageCenter.WriteLog("No Param", PublicUtil.MessageLevel.Info);
+                        PublicUtil.MessageCenter.WriteLog("No Param", PublicUtil.MessageCenter.LOGLEVEL_INFO);
                         _CHANNEL.SendLog("No Param");
                         _CHANNEL.Finished(false, "Canceled");
                         // Returning here still runs the finally, so the process waits for the ack
@@ -116,14 +116,14 @@ namespace ProcessUtil
                 }
                 else if (!_CHANNEL.WaitParametersEx(ref listParams, 10 * 1000))
                 {
-                    PublicUtil.MessageCenter.WriteLog("No Param", PublicUtil.MessageLevel.Info);
+                    PublicUtil.MessageCenter.WriteLog("No Param", PublicUtil.MessageCenter.LOGLEVEL_INFO);
                     _CHANNEL.SendLog("No Param");
                     _CHANNEL.Finished(false, "Canceled");
                     return;
                 }
 
                 dt = DateTime.Now - dtBegin;
-                PublicUtil.MessageCenter.WriteLog(MessageLevel.Info, "Waiting Parameters done, elapsed=" + PublicUtil.Common.Ms2TimeSpan(dt.TotalMilliseconds, true) +", Type=" + _CHANNEL.GetWorkerType());
+                PublicUtil.MessageCenter.WriteLog(MessageCenter.LOGLEVEL_INFO, "Waiting Parameters done, elapsed=" + PublicUtil.Common.Ms2TimeSpan(dt.TotalMilliseconds, true) +", Type=" + _CHANNEL.GetWorkerType());
                 dtBegin = DateTime.Now;
 
                 // Only these three worker types are accepted, compared case-insensitively. Any
@@ -133,7 +133,7 @@ namespace ProcessUtil
                  && !_CHANNEL.GetWorkerType().Equals("CONVERT_DATADB", StringComparison.InvariantCultureIgnoreCase)
                  )
                 {
-                    PublicUtil.MessageCenter.WriteLog("Unknown WorkerType", PublicUtil.MessageLevel.Info);
+                    PublicUtil.MessageCenter.WriteLog("Unknown WorkerType", PublicUtil.MessageCenter.LOGLEVEL_INFO);
                     _CHANNEL.SendLog("Unknown WorkerType");
                     _CHANNEL.Finished(false, "Canceled");
                     return;
@@ -188,7 +188,7 @@ namespace ProcessUtil
                         // canceled.
                         if (list_Params.Count < 2)
                         {
-                            PublicUtil.MessageCenter.WriteLog("Param count= " + list_Params.Count, PublicUtil.MessageLevel.Info);
+                            PublicUtil.MessageCenter.WriteLog("Param count= " + list_Params.Count, PublicUtil.MessageCenter.LOGLEVEL_INFO);
                             _CHANNEL.SendLog("Less param count= " + list_Params.Count);
                             _CHANNEL.Finished(false, "Canceled");
                             return;
@@ -221,7 +221,7 @@ namespace ProcessUtil
                                 }
                                 bSucceeded = true;
                                 dt = DateTime.Now - dtBegin;
-                                PublicUtil.MessageCenter.WriteLog(MessageLevel.Info, "Calculation done, elapsed=" + PublicUtil.Common.Ms2TimeSpan(dt.TotalMilliseconds, true));
+                                PublicUtil.MessageCenter.WriteLog(MessageCenter.LOGLEVEL_INFO, "Calculation done, elapsed=" + PublicUtil.Common.Ms2TimeSpan(dt.TotalMilliseconds, true));
                                 _CHANNEL.SendLog("Calculation done, elapsed=" + PublicUtil.Common.Ms2TimeSpan(dt.TotalMilliseconds, true));
                                 dtBegin = DateTime.Now;
                                 {
@@ -254,7 +254,7 @@ namespace ProcessUtil
                                                                                                 string outXml = xmlDoc.OuterXml;
                                                                                                 byte[] xmlByteArray = System.Text.Encoding.Unicode.GetBytes(outXml);
                                                                                                 dt = DateTime.Now - dtBegin;
-                                                                                                PublicUtil.MessageCenter.WriteLog(MessageLevel.Info, "Serialization done, elapsed=" + PublicUtil.Common.Ms2TimeSpan(dt.TotalMilliseconds, true));
+                                                                                                PublicUtil.MessageCenter.WriteLog(MessageCenter.LOGLEVEL_INFO, "Serialization done, elapsed=" + PublicUtil.Common.Ms2TimeSpan(dt.TotalMilliseconds, true));
                                                                                                 dtBegin = DateTime.Now;
                                                                                                 // Sized to the exact UTF-16 byte count. The mapping
                                                                                                 // is kept open until the finally, after the parent's
@@ -277,7 +277,7 @@ namespace ProcessUtil
                                                                                                 // A serialization or mapping failure turns the job
                                                                                                 // into "Failed", but Finished is still sent below.
                                                                                                 bSucceeded = false;
-                                                                                                PublicUtil.MessageCenter.WriteLog("MMF: " + exp.Message, PublicUtil.MessageLevel.Error);
+                                                                                                PublicUtil.MessageCenter.WriteLog("MMF: " + exp.Message, PublicUtil.MessageCenter.LOGLEVEL_ERROR);
                                                                                             }
                                                                                         }
                                                                                         else
@@ -315,8 +315,8 @@ namespace ProcessUtil
             }
             catch (Exception exp)
             {
-                PublicUtil.MessageCenter.WriteLog("Child#2: " + exp.Message, PublicUtil.MessageLevel.Error);
-                PublicUtil.MessageCenter.WriteLog("Child#2: " + exp.StackTrace, PublicUtil.MessageLevel.Error);
+                PublicUtil.MessageCenter.WriteLog("Child#2: " + exp.Message, PublicUtil.MessageCenter.LOGLEVEL_ERROR);
+                PublicUtil.MessageCenter.WriteLog("Child#2: " + exp.StackTrace, PublicUtil.MessageCenter.LOGLEVEL_ERROR);
                 // An unexpected error is reported as "Failed". The finally still waits for the ack
                 // and exits.
                 _CHANNEL.Finished(false, "Failed");
@@ -324,13 +324,13 @@ namespace ProcessUtil
             finally
             {
                 dt = DateTime.Now - dtBegin;
-                PublicUtil.MessageCenter.WriteLog(MessageLevel.Info, "Send Result done, elapsed=" + PublicUtil.Common.Ms2TimeSpan(dt.TotalMilliseconds, true));
+                PublicUtil.MessageCenter.WriteLog(MessageCenter.LOGLEVEL_INFO, "Send Result done, elapsed=" + PublicUtil.Common.Ms2TimeSpan(dt.TotalMilliseconds, true));
                 dtBegin = DateTime.Now;
                 // Waits up to 5 s for "SafeToExit". The result is not checked, so after a timeout
                 // the mapping is released and the process exits anyway.
                 _CHANNEL.WaitResponse("SafeToExit", 5 * 1000);
                 dt = DateTime.Now - dtBegin;
-                PublicUtil.MessageCenter.WriteLog(MessageLevel.Info, "Got Ack, elapsed=" + PublicUtil.Common.Ms2TimeSpan(dt.TotalMilliseconds, true));
+                PublicUtil.MessageCenter.WriteLog(MessageCenter.LOGLEVEL_INFO, "Got Ack, elapsed=" + PublicUtil.Common.Ms2TimeSpan(dt.TotalMilliseconds, true));
                 if (mmf != null)
                 {
                     mmf.Dispose();
@@ -354,7 +354,7 @@ namespace ProcessUtil
                 }
                 else
                 {
-                    PublicUtil.MessageCenter.WriteLog("Parent can't be detected: " + _AllParams, PublicUtil.MessageLevel.Info);
+                    PublicUtil.MessageCenter.WriteLog("Parent can't be detected: " + _AllParams, PublicUtil.MessageCenter.LOGLEVEL_INFO);
                     Environment.Exit(0);
                 }
             }

@@ -204,7 +204,7 @@ namespace Worker
 
                 if (!string.IsNullOrEmpty(shmName))
                 {
-                    MessageCenter.WriteLog(shmName, MessageCenter.LEVEL_INFO);
+                    MessageCenter.WriteLog(shmName, MessageCenter.LOGLEVEL_INFO);
 
                     // SHM
                     MemoryMappedFile mmfPara = MemoryMappedFile.OpenExisting(shmName, MemoryMappedFileRights.Read);
@@ -232,7 +232,7 @@ namespace Worker
             }
             catch (Exception ex)
             {
-                MessageCenter.WriteLog(ex.Message + ex.StackTrace, MessageCenter.LEVEL_ERROR);
+                MessageCenter.WriteLog(ex.Message + ex.StackTrace, MessageCenter.LOGLEVEL_ERROR);
 
                 _CHANNEL.SendLog("No Param");
 
@@ -250,7 +250,7 @@ namespace Worker
 
             try
             {
-                MessageCenter.WriteLog(MessageCenter.LEVEL_INFO, "Waiting Parameters");
+                MessageCenter.WriteLog(MessageCenter.LOGLEVEL_INFO, "Waiting Parameters");
 
                 // Parameters come from shared memory when present. Otherwise the process waits up
                 // to 10 s for them on standard input.
@@ -258,7 +258,7 @@ namespace Worker
                 {
                     if (!_CHANNEL.GetParametersFromShm(_objPairs, ref paramList))
                     {
-                        MessageCenter.WriteLog("No Param", MessageCenter.LEVEL_INFO);
+                        MessageCenter.WriteLog("No Param", MessageCenter.LOGLEVEL_INFO);
 
                         _CHANNEL.SendLog("No Param");
 
@@ -273,7 +273,7 @@ namespace Worker
                     // Wait start up
                     if (!_CHANNEL.WaitParametersEx(ref paramList, 10000))
                     {
-                        MessageCenter.WriteLog("No Param", MessageCenter.LEVEL_INFO);
+                        MessageCenter.WriteLog("No Param", MessageCenter.LOGLEVEL_INFO);
 
                         _CHANNEL.SendLog("No Param");
 
@@ -298,10 +298,10 @@ namespace Worker
                     }
                 }
 
-                MessageCenter.WriteLog(string.Format("PARENT_PID:{0}", _CHANNEL.GetParentID()), MessageCenter.LEVEL_INFO);
-                MessageCenter.WriteLog(string.Format("WORKER_ID:{0}", _CHANNEL.GetWorkerID()), MessageCenter.LEVEL_INFO);
-                MessageCenter.WriteLog(string.Format("WORKER_TYPE:{0}", _CHANNEL.GetWorkerType()), MessageCenter.LEVEL_INFO);
-                MessageCenter.WriteLog(string.Format("EXCLUSIVE:{0}", _CHANNEL.isExclusive()), MessageCenter.LEVEL_INFO);
+                MessageCenter.WriteLog(string.Format("PARENT_PID:{0}", _CHANNEL.GetParentID()), MessageCenter.LOGLEVEL_INFO);
+                MessageCenter.WriteLog(string.Format("WORKER_ID:{0}", _CHANNEL.GetWorkerID()), MessageCenter.LOGLEVEL_INFO);
+                MessageCenter.WriteLog(string.Format("WORKER_TYPE:{0}", _CHANNEL.GetWorkerType()), MessageCenter.LOGLEVEL_INFO);
+                MessageCenter.WriteLog(string.Format("EXCLUSIVE:{0}", _CHANNEL.isExclusive()), MessageCenter.LOGLEVEL_INFO);
 
                 StringBuilder sb = new StringBuilder();
 
@@ -333,10 +333,10 @@ namespace Worker
                     }
                 }
                 sb.Append("\r\n\r\n");
-                MessageCenter.WriteLog(sb.ToString(), MessageCenter.LEVEL_INFO);
+                MessageCenter.WriteLog(sb.ToString(), MessageCenter.LOGLEVEL_INFO);
 
                 tsElapsed = (DateTime.Now - dtStart);
-                MessageCenter.WriteLog(MessageCenter.LEVEL_INFO, "Waiting Parameters done, elapsed=" + Common.Ms2TimeSpan(tsElapsed.TotalMilliseconds, true) + ", Type=" + _CHANNEL.GetWorkerType());
+                MessageCenter.WriteLog(MessageCenter.LOGLEVEL_INFO, "Waiting Parameters done, elapsed=" + Common.Ms2TimeSpan(tsElapsed.TotalMilliseconds, true) + ", Type=" + _CHANNEL.GetWorkerType());
 
                 dtStart = DateTime.Now;
 
@@ -344,7 +344,7 @@ namespace Worker
                     !_CHANNEL.GetWorkerType().Equals("CONVERT_LOGDB", StringComparison.InvariantCultureIgnoreCase) &&
                     !_CHANNEL.GetWorkerType().Equals("CONVERT_DATADB", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    MessageCenter.WriteLog("Unknown WorkerType", MessageCenter.LEVEL_INFO);
+                    MessageCenter.WriteLog("Unknown WorkerType", MessageCenter.LOGLEVEL_INFO);
                     _CHANNEL.SendLog("Unknown WorkerType");
 
                     // Ack
@@ -375,7 +375,7 @@ namespace Worker
                 }
 
                 tsElapsed = (DateTime.Now - dtStart);
-                MessageCenter.WriteLog(MessageCenter.LEVEL_INFO, "[" + _context._DATA_DATE + "] Calculation done, elapsed=" + Common.Ms2TimeSpan(tsElapsed.TotalMilliseconds, true));
+                MessageCenter.WriteLog(MessageCenter.LOGLEVEL_INFO, "[" + _context._DATA_DATE + "] Calculation done, elapsed=" + Common.Ms2TimeSpan(tsElapsed.TotalMilliseconds, true));
                 _CHANNEL.SendLog("      [" + _context._DATA_DATE + "] Calculation done, elapsed=" + Common.Ms2TimeSpan(tsElapsed.TotalMilliseconds, true));
 
                 dtStart = DateTime.Now;
@@ -396,7 +396,7 @@ namespace Worker
                         byte[] txtBytes = Encoding.Unicode.GetBytes(xml);
 
                         tsElapsed = (DateTime.Now - dtStart);
-                        MessageCenter.WriteLog(MessageCenter.LEVEL_INFO, "Serialization done, elapsed=" + Common.Ms2TimeSpan(tsElapsed.TotalMilliseconds, true));
+                        MessageCenter.WriteLog(MessageCenter.LOGLEVEL_INFO, "Serialization done, elapsed=" + Common.Ms2TimeSpan(tsElapsed.TotalMilliseconds, true));
 
                         dtStart = DateTime.Now;
 
@@ -421,7 +421,7 @@ namespace Worker
                     {
                         bCalcSuc = false;
 
-                        MessageCenter.WriteLog("MMF: " + ex.Message, MessageCenter.LEVEL_ERROR);
+                        MessageCenter.WriteLog("MMF: " + ex.Message, MessageCenter.LOGLEVEL_ERROR);
                     }
                 }
                 else
@@ -433,21 +433,21 @@ namespace Worker
 
                 if (bCalcSuc)
                 {
-                    MessageCenter.WriteLog(MessageCenter.LEVEL_INFO, "      " + _CHANNEL.GetWorkerID() + ": Succeeded, type=" + _CHANNEL.GetWorkerType());
+                    MessageCenter.WriteLog(MessageCenter.LOGLEVEL_INFO, "      " + _CHANNEL.GetWorkerID() + ": Succeeded, type=" + _CHANNEL.GetWorkerType());
                     _CHANNEL.SendLog("      " + _CHANNEL.GetWorkerID() + ": Succeeded, type=" + _CHANNEL.GetWorkerType());
                     _CHANNEL.Finished(true, "Success");
                 }
                 else
                 {
-                    MessageCenter.WriteLog(MessageCenter.LEVEL_INFO, "      " + _CHANNEL.GetWorkerID() + ": Failed, type=" + _CHANNEL.GetWorkerType());
+                    MessageCenter.WriteLog(MessageCenter.LOGLEVEL_INFO, "      " + _CHANNEL.GetWorkerID() + ": Failed, type=" + _CHANNEL.GetWorkerType());
                     _CHANNEL.SendLog("      " + _CHANNEL.GetWorkerID() + ": Failed, type=" + _CHANNEL.GetWorkerType());
                     _CHANNEL.Finished(false, "Failed");
                 }
             }
             catch (Exception ex)
             {
-                MessageCenter.WriteLog("Child#2: " + ex.Message, MessageCenter.LEVEL_ERROR);
-                MessageCenter.WriteLog("Child#2: " + ex.StackTrace, MessageCenter.LEVEL_ERROR);
+                MessageCenter.WriteLog("Child#2: " + ex.Message, MessageCenter.LOGLEVEL_ERROR);
+                MessageCenter.WriteLog("Child#2: " + ex.StackTrace, MessageCenter.LOGLEVEL_ERROR);
 
                 // Ack
                 _CHANNEL.Finished(false, "Failed");
@@ -455,7 +455,7 @@ namespace Worker
             finally
             {
                 tsElapsed = (DateTime.Now - dtStart);
-                MessageCenter.WriteLog(MessageCenter.LEVEL_INFO, "Send Result done, elapsed=" + Common.Ms2TimeSpan(tsElapsed.TotalMilliseconds, true));
+                MessageCenter.WriteLog(MessageCenter.LOGLEVEL_INFO, "Send Result done, elapsed=" + Common.Ms2TimeSpan(tsElapsed.TotalMilliseconds, true));
 
                 dtStart = DateTime.Now;
 
@@ -464,15 +464,15 @@ namespace Worker
                 // failure has already been reported through Finished.
                 if (!_CHANNEL.WaitResponse("SafeToExit", 5000))
                 {
-                    MessageCenter.WriteLog(MessageCenter.LEVEL_INFO, "Wait Response timeout");
+                    MessageCenter.WriteLog(MessageCenter.LOGLEVEL_INFO, "Wait Response timeout");
                 }
                 else
                 {
-                    MessageCenter.WriteLog(MessageCenter.LEVEL_INFO, "Parent acknowledged");
+                    MessageCenter.WriteLog(MessageCenter.LOGLEVEL_INFO, "Parent acknowledged");
                 }
 
                 tsElapsed = (DateTime.Now - dtStart);
-                MessageCenter.WriteLog(MessageCenter.LEVEL_INFO, "Got Ack, elapsed=" + Common.Ms2TimeSpan(tsElapsed.TotalMilliseconds, true));
+                MessageCenter.WriteLog(MessageCenter.LOGLEVEL_INFO, "Got Ack, elapsed=" + Common.Ms2TimeSpan(tsElapsed.TotalMilliseconds, true));
 
                 if (mmfRst != null)
                 {
@@ -496,7 +496,7 @@ namespace Worker
                     continue;
                 }
 
-                MessageCenter.WriteLog("Parent can't be detected", MessageCenter.LEVEL_INFO);
+                MessageCenter.WriteLog("Parent can't be detected", MessageCenter.LOGLEVEL_INFO);
 
                 Environment.Exit(0);
             }
@@ -556,7 +556,7 @@ namespace Worker
                         paramName = key.Substring(0, key.Length - 1);
                     }
 
-                    MessageCenter.WriteLog(string.Format("{0}:{1}", paramName, logValue), MessageCenter.LEVEL_INFO);
+                    MessageCenter.WriteLog(string.Format("{0}:{1}", paramName, logValue), MessageCenter.LOGLEVEL_INFO);
 
                     if (paramName.Equals("SYSDB", StringComparison.InvariantCultureIgnoreCase))
                     {
@@ -734,7 +734,7 @@ namespace Worker
                             worker.SendKey("SysdbDone", "2100-01-01,false");
                         }
 
-                        MessageCenter.WriteLog(string.Format("SysdbDone, 2100-01-01"), MessageCenter.LEVEL_INFO);
+                        MessageCenter.WriteLog(string.Format("SysdbDone, 2100-01-01"), MessageCenter.LOGLEVEL_INFO);
                     }
                 }
                 else if (_CHANNEL.GetWorkerType().Equals("CONVERT_LOGDB", StringComparison.InvariantCultureIgnoreCase))
@@ -753,7 +753,7 @@ namespace Worker
                             worker.SendKey("WorkingLogDate", "2100-01-01,false");
                         }
 
-                        MessageCenter.WriteLog(string.Format("WorkingLogDate, 2100-01-01"), MessageCenter.LEVEL_INFO);
+                        MessageCenter.WriteLog(string.Format("WorkingLogDate, 2100-01-01"), MessageCenter.LOGLEVEL_INFO);
                     }
                 }
                 else if (worker.GetWorkerType().Equals("CONVERT_DATADB", StringComparison.InvariantCultureIgnoreCase))
@@ -776,7 +776,7 @@ namespace Worker
                                 worker.SendKey("SysdbDone", _context._DATA_DATE + ",false");
                             }
 
-                            MessageCenter.WriteLog(string.Format("SysdbDone, {0}", _context._DATA_DATE), MessageCenter.LEVEL_INFO);
+                            MessageCenter.WriteLog(string.Format("SysdbDone, {0}", _context._DATA_DATE), MessageCenter.LOGLEVEL_INFO);
                         }
                         else
                         {
@@ -789,7 +789,7 @@ namespace Worker
                                 worker.SendKey("DatadbDone", _context._DATA_DATE + ",false");
                             }
 
-                            MessageCenter.WriteLog(string.Format("DatadbDone, {0}", _context._DATA_DATE), MessageCenter.LEVEL_INFO);
+                            MessageCenter.WriteLog(string.Format("DatadbDone, {0}", _context._DATA_DATE), MessageCenter.LOGLEVEL_INFO);
                         }
                     }
                 }
@@ -878,7 +878,7 @@ namespace Worker
             catch (Exception ex)
             {
                 worker.SendLog("      ExportSysDb #### " + ex.Message);
-                MessageCenter.WriteLog("      ExportSysDb #### " + ex.Message, MessageCenter.LEVEL_ERROR);
+                MessageCenter.WriteLog("      ExportSysDb #### " + ex.Message, MessageCenter.LOGLEVEL_ERROR);
 
                 return null;
             }
@@ -894,7 +894,7 @@ namespace Worker
                 catch (Exception ex)
                 {
                     worker.SendLog("      ExportSysDb #### " + ex.Message);
-                    MessageCenter.WriteLog("      ExportSysDb #### " + ex.Message, MessageCenter.LEVEL_ERROR);
+                    MessageCenter.WriteLog("      ExportSysDb #### " + ex.Message, MessageCenter.LOGLEVEL_ERROR);
                 }
             }
 
@@ -980,7 +980,7 @@ namespace Worker
                             catch (Exception ex)
                             {
                                 worker.SendLog("      ExportDataDb #### " + ex.Message);
-                                MessageCenter.WriteLog("      ExportDataDb #### " + ex.Message, MessageCenter.LEVEL_ERROR);
+                                MessageCenter.WriteLog("      ExportDataDb #### " + ex.Message, MessageCenter.LOGLEVEL_ERROR);
                             }
                         }
                     }
@@ -992,7 +992,7 @@ namespace Worker
             catch (Exception ex)
             {
                 worker.SendLog("      ExportDataDb #### " + ex.Message);
-                MessageCenter.WriteLog("      ExportDataDb #### " + ex.Message, MessageCenter.LEVEL_ERROR);
+                MessageCenter.WriteLog("      ExportDataDb #### " + ex.Message, MessageCenter.LOGLEVEL_ERROR);
 
                 return null;
             }
@@ -1017,7 +1017,7 @@ namespace Worker
                 catch (Exception ex)
                 {
                     worker.SendLog("      ExportDataDb #### " + ex.Message);
-                    MessageCenter.WriteLog("      ExportDataDb #### " + ex.Message, MessageCenter.LEVEL_ERROR);
+                    MessageCenter.WriteLog("      ExportDataDb #### " + ex.Message, MessageCenter.LOGLEVEL_ERROR);
                 }
             }
         }
@@ -1117,7 +1117,7 @@ namespace Worker
                 {
                     ctx._worker.SendLog(string.Format("      GetRowCount[{0}{1}] #### {2}", tblFromName, ctx._DATA_DATE, ex.Message));
                 }
-                MessageCenter.WriteLog(string.Format("      GetRowCount[{0}{1}] #### {2}", tblFromName, ctx._DATA_DATE, ex.Message), MessageCenter.LEVEL_ERROR);
+                MessageCenter.WriteLog(string.Format("      GetRowCount[{0}{1}] #### {2}", tblFromName, ctx._DATA_DATE, ex.Message), MessageCenter.LOGLEVEL_ERROR);
 
                 return null;
             }
@@ -1136,7 +1136,7 @@ namespace Worker
                     {
                         ctx._worker.SendLog(string.Format("      GetRowCount[{0}{1}] #### {2}", tblFromName, ctx._DATA_DATE, ex.Message));
                     }
-                    MessageCenter.WriteLog(string.Format("      GetRowCount[{0}{1}] #### {2}", tblFromName, ctx._DATA_DATE, ex.Message), MessageCenter.LEVEL_ERROR);
+                    MessageCenter.WriteLog(string.Format("      GetRowCount[{0}{1}] #### {2}", tblFromName, ctx._DATA_DATE, ex.Message), MessageCenter.LOGLEVEL_ERROR);
                 }
             }
 
@@ -1473,7 +1473,7 @@ namespace Worker
                                                     else
                                                     {
                                                         mapErrors[(int)tmp_I4] = 1;
-                                                        MessageCenter.WriteLog(MessageCenter.LEVEL_INFO, string.Format("Table:{0}, Date:{1}, id:{2} unknown", outTableName, ctx._DATA_DATE, strField));
+                                                        MessageCenter.WriteLog(MessageCenter.LOGLEVEL_INFO, string.Format("Table:{0}, Date:{1}, id:{2} unknown", outTableName, ctx._DATA_DATE, strField));
                                                     }
 
                                                     IDnotFound = true;
@@ -1549,7 +1549,7 @@ namespace Worker
                         {
                             ctx._worker.SendLog(string.Format("      ExportTableByDefine.Row[{0}] #### {1}", outTableName, ex.Message));
                         }
-                        MessageCenter.WriteLog(string.Format("      ExportTableByDefine.Row[{0}] #### {1}", outTableName, ex.Message), MessageCenter.LEVEL_ERROR);
+                        MessageCenter.WriteLog(string.Format("      ExportTableByDefine.Row[{0}] #### {1}", outTableName, ex.Message), MessageCenter.LOGLEVEL_ERROR);
 
                         // read error
                         if (((DbConnection)conn).State == System.Data.ConnectionState.Closed || ((DbConnection)conn).State >= System.Data.ConnectionState.Broken)
@@ -1654,7 +1654,7 @@ namespace Worker
                 {
                     ctx._worker.SendLog(string.Format("      ExportTableByDefine[{0}] #### {1}", outTableName, ex.Message));
                 }
-                MessageCenter.WriteLog(string.Format("      ExportTableByDefine[{0}] #### {1}", outTableName, ex.Message), MessageCenter.LEVEL_ERROR);
+                MessageCenter.WriteLog(string.Format("      ExportTableByDefine[{0}] #### {1}", outTableName, ex.Message), MessageCenter.LOGLEVEL_ERROR);
 
                 return null;
             }
@@ -1686,7 +1686,7 @@ namespace Worker
                     {
                         ctx._worker.SendLog(string.Format("      ExportTableByDefine[{0}] #### {1}", outTableName, ex.Message));
                     }
-                    MessageCenter.WriteLog(string.Format("      ExportTableByDefine[{0}] #### {1}", outTableName, ex.Message), MessageCenter.LEVEL_ERROR);
+                    MessageCenter.WriteLog(string.Format("      ExportTableByDefine[{0}] #### {1}", outTableName, ex.Message), MessageCenter.LOGLEVEL_ERROR);
                 }
             }
             #endregion
@@ -2229,7 +2229,7 @@ namespace Worker
                 {
                     ctx._worker.SendLog("      ExportLogDb #### " + ex.Message);
                 }
-                MessageCenter.WriteLog("      ExportLogDb #### " + ex.Message, MessageCenter.LEVEL_ERROR);
+                MessageCenter.WriteLog("      ExportLogDb #### " + ex.Message, MessageCenter.LOGLEVEL_ERROR);
 
                 return null;
             }
@@ -2260,7 +2260,7 @@ namespace Worker
                     {
                         ctx._worker.SendLog("      ExportLogDb #### " + ex.Message);
                     }
-                    MessageCenter.WriteLog("      ExportLogDb #### " + ex.Message, MessageCenter.LEVEL_ERROR);
+                    MessageCenter.WriteLog("      ExportLogDb #### " + ex.Message, MessageCenter.LOGLEVEL_ERROR);
                 }
             }
         }
@@ -2415,7 +2415,7 @@ namespace Worker
                 {
                     ctx._worker.SendLog("      ExportSysDb #### " + ex.Message);
                 }
-                MessageCenter.WriteLog("      ExportSysDb #### " + ex.Message, MessageCenter.LEVEL_ERROR);
+                MessageCenter.WriteLog("      ExportSysDb #### " + ex.Message, MessageCenter.LOGLEVEL_ERROR);
 
                 return null;
             }
@@ -2434,7 +2434,7 @@ namespace Worker
                     {
                         ctx._worker.SendLog("      ExportSysDb #### " + ex.Message);
                     }
-                    MessageCenter.WriteLog("      ExportSysDb #### " + ex.Message, MessageCenter.LEVEL_ERROR);
+                    MessageCenter.WriteLog("      ExportSysDb #### " + ex.Message, MessageCenter.LOGLEVEL_ERROR);
                 }
             }
         }
@@ -2601,7 +2601,7 @@ namespace Worker
                             ctx._worker.SendLog(string.Format("      ExportSysdbUsers #### {0}", ex.Message));
                         }
 
-                        MessageCenter.WriteLog(string.Format("      ExportSysdbUsers #### {0}", ex.Message), MessageCenter.LEVEL_ERROR);
+                        MessageCenter.WriteLog(string.Format("      ExportSysdbUsers #### {0}", ex.Message), MessageCenter.LOGLEVEL_ERROR);
                     }
                 }
 
@@ -2657,7 +2657,7 @@ namespace Worker
                             ctx._worker.SendLog(string.Format("      ExportUserDeviceMap #### {0}", ex.Message));
                         }
 
-                        MessageCenter.WriteLog(string.Format("      ExportUserDeviceMap #### {0}", ex.Message), MessageCenter.LEVEL_ERROR);
+                        MessageCenter.WriteLog(string.Format("      ExportUserDeviceMap #### {0}", ex.Message), MessageCenter.LOGLEVEL_ERROR);
                     }
                 }
 
@@ -2713,7 +2713,7 @@ namespace Worker
                             ctx._worker.SendLog(string.Format("      ExportUserGroupMap #### {0}", ex.Message));
                         }
 
-                        MessageCenter.WriteLog(string.Format("      ExportUserGroupMap #### {0}", ex.Message), MessageCenter.LEVEL_ERROR);
+                        MessageCenter.WriteLog(string.Format("      ExportUserGroupMap #### {0}", ex.Message), MessageCenter.LOGLEVEL_ERROR);
                     }
                 }
 
@@ -2804,7 +2804,7 @@ namespace Worker
                     ctx._worker.SendLog(string.Format("      ExportSysdbUsers #### {0}", ex.Message));
                 }
 
-                MessageCenter.WriteLog(string.Format("      ExportSysdbUsers #### {0}", ex.Message), MessageCenter.LEVEL_ERROR);
+                MessageCenter.WriteLog(string.Format("      ExportSysdbUsers #### {0}", ex.Message), MessageCenter.LOGLEVEL_ERROR);
             }
             finally
             {
@@ -2828,7 +2828,7 @@ namespace Worker
                         ctx._worker.SendLog(string.Format("      ExportSysdbUsers #### {0}", ex.Message));
                     }
 
-                    MessageCenter.WriteLog(string.Format("      ExportSysdbUsers #### {0}", ex.Message), MessageCenter.LEVEL_ERROR);
+                    MessageCenter.WriteLog(string.Format("      ExportSysdbUsers #### {0}", ex.Message), MessageCenter.LOGLEVEL_ERROR);
                 }
             }
 
@@ -2982,7 +2982,7 @@ namespace Worker
                             ctx._worker.SendLog(string.Format("      ExportSysdbDataGroup #### {0}", ex.Message));
                         }
 
-                        MessageCenter.WriteLog(string.Format("      ExportSysdbDataGroup #### {0}", ex.Message), MessageCenter.LEVEL_ERROR);
+                        MessageCenter.WriteLog(string.Format("      ExportSysdbDataGroup #### {0}", ex.Message), MessageCenter.LOGLEVEL_ERROR);
                     }
                 }
 
@@ -3059,7 +3059,7 @@ namespace Worker
                             ctx._worker.SendLog(string.Format("      ExportSysdbGroupDetail #### {0}", ex.Message));
                         }
 
-                        MessageCenter.WriteLog(string.Format("      ExportSysdbGroupDetail #### {0}", ex.Message), MessageCenter.LEVEL_ERROR);
+                        MessageCenter.WriteLog(string.Format("      ExportSysdbGroupDetail #### {0}", ex.Message), MessageCenter.LOGLEVEL_ERROR);
                     }
                 }
 
@@ -3212,7 +3212,7 @@ namespace Worker
                     ctx._worker.SendLog(string.Format("      ExportSysdbDataGroup #### {0}", ex.Message));
                 }
 
-                MessageCenter.WriteLog(string.Format("      ExportSysdbDataGroup #### {0}", ex.Message), MessageCenter.LEVEL_ERROR);
+                MessageCenter.WriteLog(string.Format("      ExportSysdbDataGroup #### {0}", ex.Message), MessageCenter.LOGLEVEL_ERROR);
             }
             finally
             {
@@ -3236,7 +3236,7 @@ namespace Worker
                         ctx._worker.SendLog(string.Format("      ExportSysdbDataGroup #### {0}", ex.Message));
                     }
 
-                    MessageCenter.WriteLog(string.Format("      ExportSysdbDataGroup #### {0}", ex.Message), MessageCenter.LEVEL_ERROR);
+                    MessageCenter.WriteLog(string.Format("      ExportSysdbDataGroup #### {0}", ex.Message), MessageCenter.LOGLEVEL_ERROR);
                 }
             }
 
@@ -3344,7 +3344,7 @@ namespace Worker
                     ctx._worker.SendLog(string.Format("      ExportSysdbPwdHistory #### {0}", ex.Message));
                 }
 
-                MessageCenter.WriteLog(string.Format("      ExportSysdbPwdHistory #### {0}", ex.Message), MessageCenter.LEVEL_ERROR);
+                MessageCenter.WriteLog(string.Format("      ExportSysdbPwdHistory #### {0}", ex.Message), MessageCenter.LOGLEVEL_ERROR);
             }
 
             return null;
@@ -3510,7 +3510,7 @@ namespace Worker
                             ctx._worker.SendLog(string.Format("      ExportSysdbParameters #### {0}", ex.Message));
                         }
 
-                        MessageCenter.WriteLog(string.Format("      ExportSysdbParameters #### {0}", ex.Message), MessageCenter.LEVEL_ERROR);
+                        MessageCenter.WriteLog(string.Format("      ExportSysdbParameters #### {0}", ex.Message), MessageCenter.LOGLEVEL_ERROR);
                     }
                 }
 
@@ -3652,7 +3652,7 @@ namespace Worker
                     ctx._worker.SendLog(string.Format("      ExportSysdbParameters #### {0}", ex.Message));
                 }
 
-                MessageCenter.WriteLog(string.Format("      ExportSysdbParameters #### {0}", ex.Message), MessageCenter.LEVEL_ERROR);
+                MessageCenter.WriteLog(string.Format("      ExportSysdbParameters #### {0}", ex.Message), MessageCenter.LOGLEVEL_ERROR);
             }
             finally
             {
@@ -3676,7 +3676,7 @@ namespace Worker
                         ctx._worker.SendLog(string.Format("      ExportSysdbParameters #### {0}", ex.Message));
                     }
 
-                    MessageCenter.WriteLog(string.Format("      ExportSysdbParameters #### {0}", ex.Message), MessageCenter.LEVEL_ERROR);
+                    MessageCenter.WriteLog(string.Format("      ExportSysdbParameters #### {0}", ex.Message), MessageCenter.LOGLEVEL_ERROR);
                 }
             }
 
@@ -3996,7 +3996,7 @@ namespace Worker
                     ctx._worker.SendLog(string.Format("      ExportSysdbDCTree #### {0}", ex.Message));
                 }
 
-                MessageCenter.WriteLog(string.Format("      ExportSysdbDCTree #### {0}", ex.Message), MessageCenter.LEVEL_ERROR);
+                MessageCenter.WriteLog(string.Format("      ExportSysdbDCTree #### {0}", ex.Message), MessageCenter.LOGLEVEL_ERROR);
             }
 
             return null;
@@ -4071,7 +4071,7 @@ namespace Worker
             }
             catch (Exception ex)
             {
-                MessageCenter.WriteLog(string.Format("      ExportSysdbIdMAC #### {0}", ex.Message), MessageCenter.LEVEL_ERROR);
+                MessageCenter.WriteLog(string.Format("      ExportSysdbIdMAC #### {0}", ex.Message), MessageCenter.LOGLEVEL_ERROR);
             }
 
             return null;
@@ -4399,7 +4399,7 @@ namespace Worker
                                 ctx._worker.SendLog("      ExportDateList #### " + ex.Message);
                             }
 
-                            MessageCenter.WriteLog("      ExportDateList #### " + ex.Message, MessageCenter.LEVEL_ERROR);
+                            MessageCenter.WriteLog("      ExportDateList #### " + ex.Message, MessageCenter.LOGLEVEL_ERROR);
                         }
                     }
                     #endregion
@@ -4654,7 +4654,7 @@ namespace Worker
                         ctx._worker.SendLog("      ExportDataDb #### " + ex.Message);
                     }
 
-                    MessageCenter.WriteLog("      ExportDataDb #### " + ex.Message, MessageCenter.LEVEL_ERROR);
+                    MessageCenter.WriteLog("      ExportDataDb #### " + ex.Message, MessageCenter.LOGLEVEL_ERROR);
                 }
 
                 #region Rci from ThermalDB
@@ -4696,7 +4696,7 @@ namespace Worker
                         ctx._worker.SendLog("      ExportThermalDb #### " + ex.Message);
                     }
 
-                    MessageCenter.WriteLog("      ExportThermalDb #### " + ex.Message, MessageCenter.LEVEL_ERROR);
+                    MessageCenter.WriteLog("      ExportThermalDb #### " + ex.Message, MessageCenter.LOGLEVEL_ERROR);
                 }
                 #endregion
 
@@ -4730,7 +4730,7 @@ namespace Worker
                     ctx._worker.SendLog("      ExportDataDb #### " + ex.Message);
                 }
 
-                MessageCenter.WriteLog("      ExportDataDb #### " + ex.Message, MessageCenter.LEVEL_ERROR);
+                MessageCenter.WriteLog("      ExportDataDb #### " + ex.Message, MessageCenter.LOGLEVEL_ERROR);
 
                 return null;
             }
@@ -4757,7 +4757,7 @@ namespace Worker
                         ctx._worker.SendLog("      ExportDataDb #### " + ex.Message);
                     }
 
-                    MessageCenter.WriteLog("      ExportDataDb #### " + ex.Message, MessageCenter.LEVEL_ERROR);
+                    MessageCenter.WriteLog("      ExportDataDb #### " + ex.Message, MessageCenter.LOGLEVEL_ERROR);
                 }
             }
         }

@@ -2,7 +2,6 @@ using MySql.Data.MySqlClient;
 using System.Xml.Serialization;
 using PublicUtil;
 using DbUtil;
-using Utilities;
 
 namespace Worker
 {
