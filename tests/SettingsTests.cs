@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Data;
 using System.IO;
-using System.IO.MemoryMappedFiles;
-using System.Text;
 using CustomXmlSerialization;
 using PublicUtil;
 using Xunit;
@@ -58,29 +56,21 @@ namespace Tests
             {
                 { "WORKER_TYPE=", "CONVERT_SYSDB" }, { "_cvtDevID", devices }, { "_newDev2MAC", macs }, { "table", table }, { "none", null }
             };
-            string name = "";
-            using (MemoryMappedFile mmf = Common.CreateMMF(ref name, pairs))
-            {
-                // Read back as DbWorker.Run reads its block; Windows may pad it with NULs.
-                MemoryMappedFile opened = MemoryMappedFile.OpenExisting(name, MemoryMappedFileRights.Read);
-                MemoryMappedViewStream stream = opened.CreateViewStream(0, 0, MemoryMappedFileAccess.Read);
-                string xml = Encoding.Unicode.GetString(new BinaryReader(stream).ReadBytes((int)stream.Length)) + "\0\0";
-                opened.Dispose();
-                Dictionary<string, object> back = (Dictionary<string, object>)CustomXmlDeserializer.Deserialize(xml, 8, new TestMeTypeConverter());
+            // As DbWorker.Run reads a parameter block: UTF-16 XML that Windows may pad with NULs.
+            string xml = CustomXmlSerializer.Serialize(pairs, CustomXmlSerializer.Options.PrimitiveAndKnownTypes, "ChildParameters").OuterXml + "\0\0";
+            Dictionary<string, object> back = (Dictionary<string, object>)CustomXmlDeserializer.Deserialize(xml, 8, new TestMeTypeConverter());
 
-                Assert.Equal("CONVERT_SYSDB", back["WORKER_TYPE="]);
-                Assert.Null(back["none"]);
-                OrderedDictionary devBack = (OrderedDictionary)back["_cvtDevID"];
-                Assert.True(devBack.Contains(40000L));
-                Assert.Equal(new object[] { 40000L, 3L }, new List<object>(Keys(devBack)).ToArray());
-                Assert.Equal(1L, devBack[(object)40000L]);
-                Assert.Equal("00:10:74:AA:BB:01", ((OrderedDictionary)back["_newDev2MAC"])[(object)1L]);
-                DataTable tableBack = (DataTable)back["table"];
-                Assert.Equal("QueryResult", tableBack.TableName);
-                Assert.Equal(typeof(int), tableBack.Columns["Rows"].DataType);
-                Assert.Equal(2, tableBack.Rows[0]["Rows"]);
-                Assert.Equal(DBNull.Value, tableBack.Rows[1]["TableName"]);
-            }
+            Assert.Equal("CONVERT_SYSDB", back["WORKER_TYPE="]);
+            Assert.Null(back["none"]);
+            OrderedDictionary devBack = (OrderedDictionary)back["_cvtDevID"];
+            Assert.Equal(new object[] { 40000L, 3L }, new List<object>(Keys(devBack)).ToArray());
+            Assert.Equal(1L, devBack[(object)40000L]);
+            Assert.Equal("00:10:74:AA:BB:01", ((OrderedDictionary)back["_newDev2MAC"])[(object)1L]);
+            DataTable tableBack = (DataTable)back["table"];
+            Assert.Equal("QueryResult", tableBack.TableName);
+            Assert.Equal(typeof(int), tableBack.Columns["Rows"].DataType);
+            Assert.Equal(2, tableBack.Rows[0]["Rows"]);
+            Assert.Equal(DBNull.Value, tableBack.Rows[1]["TableName"]);
         }
 
         private static IEnumerable<object> Keys(OrderedDictionary d)

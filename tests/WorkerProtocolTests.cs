@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using Xunit;
 
 namespace Tests
@@ -9,17 +8,17 @@ namespace Tests
         [Fact]
         public void UnknownWorkerTypeIsCanceled()
         {
-            List<string> lines = WorkerRun.Run("\"\"", "WORKER_TYPE=CONVERT_EVERYTHING", "SYSDB:x", "EXPORT_ROOT:y", "", "");
-            Assert.Equal("Unknown WorkerType", WorkerRun.Value(lines, "LOG"));
-            Assert.Equal("Canceled", WorkerRun.Value(lines, "FAILED"));
+            WorkerRun run = WorkerRun.Run("\"\"", "WORKER_TYPE=CONVERT_EVERYTHING", "SYSDB:x", "EXPORT_ROOT:y", "", "");
+            Assert.Equal("Unknown WorkerType", run.Value("LOG"));
+            Assert.Equal("Canceled", run.Value("FAILED"));
         }
 
         [Fact]
         public void MissingParameterBlockIsNoParam()
         {
-            List<string> lines = WorkerRun.Run(Guid.NewGuid().ToString().ToUpper());
-            Assert.Equal("No Param", WorkerRun.Value(lines, "LOG"));
-            Assert.Equal("Canceled", WorkerRun.Value(lines, "FAILED"));
+            WorkerRun run = WorkerRun.Run(Guid.NewGuid().ToString().ToUpper());
+            Assert.Equal("No Param", run.Value("LOG"));
+            Assert.Equal("Canceled", run.Value("FAILED"));
         }
     }
 }

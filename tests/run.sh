@@ -1,11 +1,13 @@
 #!/usr/bin/env bash
-# Builds everything and runs the xunit tests under Mono; the last line is "N passed, N failed".
+# Builds everything, starts the MariaDB server of the sample installation and runs the xunit tests
+# under Mono; the last line is "N passed, N failed".
 set -uo pipefail
 cd "$(dirname "$0")/.."
 export MONO_IOMAP=all
 dotnet build BackEnd.slnx -nologo -v q || exit 1
+bash stubs/sample/mariadb.sh || exit 1
 cd build
-mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe Tests.dll -noshadow | tee ../tests/last-run.log
+mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe Tests.dll -noshadow "$@" | tee ../tests/last-run.log
 rc=${PIPESTATUS[0]}
 summary=$(grep -E "Total: [0-9]+" ../tests/last-run.log | tail -1)
 total=$(echo "$summary" | sed -E 's/.*Total: ([0-9]+).*/\1/')
