@@ -6,6 +6,9 @@ using System.IO;
 using DbUtil;
 using PublicUtil;
 
+// DbAPI keeps the code book in static fields: tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests
 {
     /// <summary>A sample installation built by stubs/sample/make-install.sh, and folders to export to.</summary>

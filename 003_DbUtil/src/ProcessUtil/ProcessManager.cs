@@ -679,6 +679,10 @@ namespace ProcessUtil
                             else
                             {
                                 SetStatusCode(_RunningProcess[i]._Identity, STATUS_START_FAILED);
+                                // A task that cannot start is done as failed, or IsAllDone never holds.
+                                _failedIdenty.Enqueue(_RunningProcess[i]._Identity);
+                                Interlocked.Increment(ref manager._Finished);
+                                Interlocked.Increment(ref manager._Failed);
                                 manager._semProcess.Release();
                                 lock (_lockManager)
                                 {
