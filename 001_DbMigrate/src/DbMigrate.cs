@@ -1002,6 +1002,9 @@ public partial class DbMigrate : Form
         {
             this.tabControlSource.TabPages.RemoveAt(0);
             this.tabControlSource.TabPages.RemoveAt(0);
+            // Mono shows no page once the selected one is removed: select the one left again.
+            this.tabControlSource.SelectedIndex = -1;
+            this.tabControlSource.SelectedIndex = 0;
         }
 
 		PostUserLog(getString("msgToolStarted"));

@@ -274,6 +274,8 @@ namespace PublicUtil
             int pos = path2.IndexOf("\\");
             if (pos >= 0)
                 path2 = path2.Substring(0, pos + 1);
+            // Where '/' separates, as on Linux, the root "\" is "/".
+            path2 = path2.Replace('\\', Path.DirectorySeparatorChar);
 
             if (string.IsNullOrEmpty(path2))
                 return 0;
@@ -301,6 +303,8 @@ namespace PublicUtil
             int pos = path2.IndexOf("\\");
             if (pos >= 0)
                 path2 = path2.Substring(0, pos + 1);
+            // Where '/' separates, as on Linux, the root "\" is "/".
+            path2 = path2.Replace('\\', Path.DirectorySeparatorChar);
 
             if (string.IsNullOrEmpty(path2))
                 return 0;
