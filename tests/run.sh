@@ -1,11 +1,15 @@
 #!/usr/bin/env bash
-# Builds everything, starts the MariaDB server of the sample installation and runs the xunit tests
-# under Mono; the last line is "N passed, N failed".
+# Builds everything, starts the MariaDB server of the sample installation and Xvfb (where no
+# DISPLAY is set) and runs the xunit tests under Mono; the last line is "N passed, N failed".
 set -uo pipefail
 cd "$(dirname "$0")/.."
 export MONO_IOMAP=all
 dotnet build BackEnd.slnx -nologo -v q || exit 1
 bash stubs/sample/mariadb.sh || exit 1
+if [ -z "${DISPLAY:-}" ]; then
+  export DISPLAY=:99
+  xdpyinfo >/dev/null 2>&1 || { Xvfb :99 -screen 0 1280x1024x24 >/dev/null 2>&1 & sleep 2; }
+fi
 cd build
 mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe Tests.dll -noshadow "$@" | tee ../tests/last-run.log
 rc=${PIPESTATUS[0]}

@@ -337,7 +337,7 @@ namespace DbUtil
 						{
 							name = name.Substring(0, start);
 						}
-						start = name.LastIndexOf("\\");
+						start = name.LastIndexOf(Path.DirectorySeparatorChar);
 						if (start >= 0)
 						{
 							name = name.Substring(start + 1);
