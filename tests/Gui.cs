@@ -150,15 +150,25 @@ namespace Tests
         /// <summary>The lines of a list box, such as listBoxUserLog or listBoxSummary.</summary>
         public string[] Items(string listBox)
         {
-            return OnUi(() =>
+            return OnUi(() => Lines((ListBox)Member(listBox)));
+        }
+
+        /// <summary>The lines of a worker tab's log.</summary>
+        public string[] WorkerLog(int worker)
+        {
+            return OnUi(() => Lines(((List<ListBox>)Member("_logForWorkers"))[worker]));
+        }
+
+        private static string[] Lines(ListBox listBox)
+        {
             {
                 List<string> items = new List<string>();
-                foreach (object item in ((ListBox)Member(listBox)).Items)
+                foreach (object item in listBox.Items)
                 {
                     items.Add(item.ToString());
                 }
                 return items.ToArray();
-            });
+            }
         }
 
         /// <summary>A field of the form as text, e.g. _running or _exportTo.</summary>
@@ -180,6 +190,12 @@ namespace Tests
         /// <summary>Waits until so many user-log lines contain the text; false after the timeout.</summary>
         public bool WaitForLog(string text, int count = 1, int seconds = 120)
         {
+            return WaitFor("listBoxUserLog", text, count, seconds);
+        }
+
+        /// <summary>Waits until so many lines of a list box contain the text; false after the timeout.</summary>
+        public bool WaitFor(string listBox, string text, int count = 1, int seconds = 120)
+        {
             for (int i = 0; i < seconds * 10; i++)
             {
                 if (Exited())
@@ -187,7 +203,7 @@ namespace Tests
                     return false;
                 }
                 int found = 0;
-                foreach (string line in Items("listBoxUserLog"))
+                foreach (string line in Items(listBox))
                 {
                     found += line.Contains(text) ? 1 : 0;
                 }

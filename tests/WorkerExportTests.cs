@@ -50,6 +50,7 @@ namespace Tests
         public void LogdbExportWritesDaysAndResumesAfterTheLastRecord()
         {
             string source = Sample.Build(), export = Sample.NewFolder() + "/";
+            Sample.Sql(source + "/logdb.mdb", "INSERT INTO logrecords VALUES (4, '" + Sample.Day1.ToString("yyyy-MM-dd") + " 18:00:00', 'x1', 'not a number')");
             Dictionary<string, object> task = WorkerRun.Task("CONVERT_LOGDB", source, export, "");
             task["DATA_DATE:"] = DateTime.Today.ToString("yyyyMMdd");
             WorkerRun run = WorkerRun.RunWithBlock(task);

@@ -1198,7 +1198,7 @@ namespace DbUtil
 				RC4 rc4Alg = new RC4((byte[])hashAlg.Hash);
 
 				// zip the files in mdbFolder to cacheFolder
-				string mdbZipFilePath = String.Format("{0}{1}.zip", cacheFolder, day).ToUpper();
+				string mdbZipFilePath = cacheFolder + String.Format("{0}.zip", day).ToUpper();
 
 				ZipOutputStream s = new ZipOutputStream(File.Create(mdbZipFilePath));
 				if (s != null)
