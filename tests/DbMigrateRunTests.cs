@@ -81,5 +81,102 @@ namespace Tests
                 Assert.Contains(gui.WorkerLog(0), l => l.Contains(": Succeeded, type=CONVERT_DATADB"));
             }
         }
+    
+        private static long RowsToConvert(Gui gui)
+        {
+            Assert.True(gui.WaitFor("listBoxSummary", "Total rows to be converted: "));
+            string line = gui.Items("listBoxSummary").Last(l => l.Contains("Total rows to be converted: "));
+            return Convert.ToInt64(line.Substring(line.IndexOf(": ") + 2));
+        }
+
+        [Fact]
+        public void StopKeepsPackedDaysAndTheNextRunResumes()
+        {
+            string source = Sample.Build();
+            // A large second day keeps its worker busy while the test stops the run.
+            Sample.Sql(source + "/datadb/ndatadb_" + Ymd2 + ".mdb", "WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i + 1 FROM n WHERE i < 300000) "
+                + "INSERT INTO dev_min_pw_pd_ SELECT 1, 1.5, 0.1, '" + Sample.Day2.ToString("yyyy-MM-dd") + " 00:02:00' FROM n");
+            string export;
+            long allRows;
+            using (Gui gui = Gui.Start(Gui.Monitor(source)))
+            {
+                Assert.True(gui.WaitForLog("checked; ready to export."));
+                gui.Click("buttonStart_Click");
+                Assert.True(gui.WaitForLog("Exported " + Sample.Day1.ToString("yyyy-MM-dd") + "."));
+                allRows = RowsToConvert(gui);
+                gui.Answer("Yes");
+                gui.Click("buttonStart_Click");
+                Assert.True(gui.WaitForLog("The export was canceled."));
+                Assert.Contains("Stop the running export?", gui.Messages());
+                Assert.Empty(Sample.Workers());
+                export = ExportFolder(gui);
+                Dictionary<string, string> status = Common.LoadConfig(export + ".migrate/data_status.xml");
+                Assert.Equal(new[] { Ymd1, "HISTORY_END" }, status.Keys.Where(k => k != "ELAPSED_TIME").OrderBy(k => k));
+                Assert.Equal(Ymd1, status["HISTORY_END"]);
+                Assert.False(File.Exists(export + Ymd2 + "dailybackup.bak"));
+            }
+            // The program starts again: the packed day is skipped and the log export goes on after
+            // the packed day's last record (ids 1 to 3 of 5), so 24 data and 3 log rows are not counted again.
+            using (Gui gui = Gui.Start(Gui.Monitor(source)))
+            {
+                RunToEnd(gui);
+                Assert.Equal(allRows - 24 - 3, RowsToConvert(gui));
+                Assert.True(gui.WaitForLog("Exported " + Sample.Day2.ToString("yyyy-MM-dd") + "."));
+                Assert.DoesNotContain(gui.Items("listBoxUserLog"), l => l.Contains("Exported " + Sample.Day1.ToString("yyyy-MM-dd")));
+                Assert.Equal("OK", Common.LoadConfig(export + ".migrate/data_status.xml")[Ymd2]);
+            }
+        }
+    
+        [Fact]
+        public void ResetRemovesTheExportAndChecksAgain()
+        {
+            string source = Sample.Build();
+            using (Gui gui = Gui.Start(Gui.Monitor(source)))
+            {
+                RunToEnd(gui);
+                string export = ExportFolder(gui);
+                Assert.Equal(2, Directory.GetFiles(export, "*.bak").Length);
+                gui.Answer("Yes");
+                gui.Click("buttonReset_Click");
+                Assert.True(gui.WaitForLog("checked; ready to export.", 2));
+                Assert.Contains("This clears the export folder and the export status. Continue?", gui.Messages());
+                Assert.Empty(Directory.GetFiles(export, "*.bak"));
+                Assert.False(File.Exists(export + ".migrate/data_status.xml"));
+                Assert.True(gui.Enabled("buttonStart"));
+            }
+        }
+
+        [Fact]
+        public void ChosenExportFolderTakesTheNextRun()
+        {
+            string source = Sample.Build(), chosen = Sample.NewFolder();
+            using (Gui gui = Gui.Start(Gui.Monitor(source)))
+            {
+                Assert.True(gui.WaitForLog("checked; ready to export."));
+                Assert.True(gui.Enabled("buttonExportTo"));
+                gui.AnswerFolder(chosen);
+                gui.Click("buttonExportTo_Click");
+                // The folder is bound to the source, which is checked again with it.
+                Assert.True(gui.WaitForLog("checked; ready to export.", 2));
+                Assert.Equal(chosen.Replace('/', '\\') + "\\", gui.Text("textBoxExportTo"));
+                RunToEnd(gui);
+                Assert.True(File.Exists(chosen + "/" + Ymd1 + "dailybackup.bak"));
+                Assert.True(File.Exists(chosen + "/" + Ymd2 + "dailybackup.bak"));
+            }
+        }
+
+        [Fact]
+        public void UnreadableDayFailsAndTheRunEnds()
+        {
+            string source = Sample.Build();
+            File.WriteAllText(source + "/datadb/ndatadb_" + Ymd2 + ".mdb", "not a database");
+            using (Gui gui = Gui.Start(Gui.Monitor(source)))
+            {
+                RunToEnd(gui);
+                Assert.True(gui.WaitForLog("Export of " + Sample.Day2.ToString("yyyy-MM-dd") + " failed."));
+                Assert.True(gui.WaitForLog("Exported " + Sample.Day1.ToString("yyyy-MM-dd") + "."));
+                Assert.False(File.Exists(ExportFolder(gui) + Ymd2 + "dailybackup.bak"));
+            }
+        }
     }
 }

@@ -20,6 +20,7 @@ namespace Tests
         private Thread _ui;
         private readonly List<string> _messages = new List<string>();
         private DialogResult _answer = DialogResult.OK;
+        private string _folder;
 
         /// <summary>Writes the service list and starts DbMigrate as the user starts it.</summary>
         public static Gui Start(params string[] services)
@@ -78,6 +79,13 @@ namespace Tests
                     }
                     open.DialogResult = _answer;
                 }
+                FieldInfo owner = open.GetType().GetField("owner", BindingFlags.NonPublic | BindingFlags.Instance);
+                FolderBrowserDialog browser = owner == null ? null : owner.GetValue(open) as FolderBrowserDialog;
+                if (browser != null && _folder != null)
+                {
+                    browser.SelectedPath = _folder;
+                    open.DialogResult = DialogResult.OK;
+                }
             }
         }
 
@@ -104,6 +112,12 @@ namespace Tests
         public void Answer(string result)
         {
             _answer = (DialogResult)Enum.Parse(typeof(DialogResult), result);
+        }
+
+        /// <summary>Chooses this folder in the next folder dialogs.</summary>
+        public void AnswerFolder(string folder)
+        {
+            _folder = folder;
         }
 
         public string[] Messages()

@@ -52,27 +52,6 @@ namespace Tests
             Assert.True(manager.IsAllDone());
         }
 
-        private static List<int> Workers()
-        {
-            List<int> found = new List<int>();
-            string me = Process.GetCurrentProcess().Id.ToString();
-            foreach (string dir in Directory.GetDirectories("/proc"))
-            {
-                try
-                {
-                    string[] stat = File.ReadAllText(dir + "/stat").Split(')')[1].Trim().Split(' ');
-                    if (stat[1] == me && File.ReadAllText(dir + "/cmdline").Contains("MigrateTask.exe"))
-                    {
-                        found.Add(Convert.ToInt32(Path.GetFileName(dir)));
-                    }
-                }
-                catch (Exception)
-                {
-                }
-            }
-            return found;
-        }
-
         [Fact]
         public void RunsLogAndDayTasksTwoAtATime()
         {
@@ -148,7 +127,7 @@ namespace Tests
             Assert.Equal(ProcessManager.STATUS_RUNNING, manager.GetStatusCode("ConvertLogDB"));
             manager.Stop(3000);
             Assert.Equal(ProcessManager.STATUS_CANCELED, manager.GetStatusCode("ConvertLogDB"));
-            Assert.Empty(Workers());
+            Assert.Empty(Sample.Workers());
         }
     }
 }

@@ -73,5 +73,27 @@ namespace Tests
             name = "";
             return Common.CreateMMF(ref name, codebooks);
         }
+
+        /// <summary>The MigrateTask.exe processes this process started that still run.</summary>
+        public static List<int> Workers()
+        {
+            List<int> found = new List<int>();
+            string me = Process.GetCurrentProcess().Id.ToString();
+            foreach (string dir in Directory.GetDirectories("/proc"))
+            {
+                try
+                {
+                    string[] stat = File.ReadAllText(dir + "/stat").Split(')')[1].Trim().Split(' ');
+                    if (stat[1] == me && File.ReadAllText(dir + "/cmdline").Contains("MigrateTask.exe"))
+                    {
+                        found.Add(Convert.ToInt32(Path.GetFileName(dir)));
+                    }
+                }
+                catch (Exception)
+                {
+                }
+            }
+            return found;
+        }
     }
 }
