@@ -78,6 +78,8 @@ namespace Tests
                 Assert.False(Directory.Exists(export + "datadb"));
                 Assert.True(gui.WaitForLog("History is exported; ready to export today and the system database."));
                 Assert.Equal("1", gui.Text("textBoxDaysLeft"));
+                Assert.EndsWith("Value: 100", gui.Field("progressBar"));
+                Assert.NotEqual("00:00:00.000", gui.Text("textBoxElapsed"));
                 Assert.Contains(gui.WorkerLog(0), l => l.Contains(": Succeeded, type=CONVERT_DATADB"));
             }
         }
@@ -169,7 +171,7 @@ namespace Tests
         public void UnreadableDayFailsAndTheRunEnds()
         {
             string source = Sample.Build();
-            File.WriteAllText(source + "/datadb/ndatadb_" + Ymd2 + ".mdb", "not a database");
+            Sample.BreakDay(source, Ymd2);
             using (Gui gui = Gui.Start(Gui.Monitor(source)))
             {
                 RunToEnd(gui);

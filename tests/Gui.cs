@@ -21,6 +21,7 @@ namespace Tests
         private readonly List<string> _messages = new List<string>();
         private DialogResult _answer = DialogResult.OK;
         private string _folder;
+        private string[] _logAtMessage = new string[0];
 
         /// <summary>Writes the service list and starts DbMigrate as the user starts it.</summary>
         public static Gui Start(params string[] services)
@@ -45,6 +46,22 @@ namespace Tests
         public static string Monitor(string source)
         {
             return "eco Sensors Monitor\tStopped\t" + source + "/MonitorService.exe";
+        }
+
+        /// <summary>
+        /// A destination installation: its folder with the utility stand-in, its version in the
+        /// registry, and the service list line of its service.
+        /// </summary>
+        public static string Destination(string version)
+        {
+            string folder = Sample.NewFolder() + "/dc";
+            Directory.CreateDirectory(folder);
+            File.Copy(Path.Combine(WorkerRun.Folder, "ecoDCUtility.jar"), folder + "/ecoDCUtility.jar");
+            using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\JavaSoft\Prefs\jaten\eco/D/C"))
+            {
+                key.SetValue("/Version", version);
+            }
+            return "ecoDCservice\tRunning\t" + folder + "/ecoDCservice.exe";
         }
 
         public void Run()
@@ -76,6 +93,10 @@ namespace Tests
                     lock (_messages)
                     {
                         _messages.Add(text != null ? (string)text.GetValue(open) : open.Text);
+                        // The lines shown and those still queued for the next refresh.
+                        List<string> log = new List<string>(Lines((ListBox)Member("listBoxUserLog")));
+                        log.AddRange((System.Collections.Concurrent.ConcurrentQueue<string>)Member("_userLog"));
+                        _logAtMessage = log.ToArray();
                     }
                     open.DialogResult = _answer;
                 }
@@ -125,6 +146,15 @@ namespace Tests
             lock (_messages)
             {
                 return _messages.ToArray();
+            }
+        }
+
+        /// <summary>The user log as it was when the last message box was answered.</summary>
+        public string[] LogAtLastMessage()
+        {
+            lock (_messages)
+            {
+                return _logAtMessage;
             }
         }
 

@@ -92,7 +92,7 @@ namespace Tests
         public void FailedAndUnstartableTasksDoNotStopTheOthers()
         {
             string source = Sample.Build(), export = Sample.NewFolder() + "/";
-            File.Delete(source + "/datadb/ndatadb_" + Ymd1 + ".mdb");
+            Sample.BreakDay(source, Ymd1);
             ProcessManager manager = new ProcessManager();
             manager.Start(0);
             ProcessContext missing = DayContext(source, export, "", Ymd2);

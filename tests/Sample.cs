@@ -53,6 +53,12 @@ namespace Tests
             }
         }
 
+        /// <summary>Leaves a day's data file with a table that cannot be read (its columns are gone).</summary>
+        public static void BreakDay(string source, string ymd)
+        {
+            Sql(source + "/datadb/ndatadb_" + ymd + ".mdb", "DROP TABLE dev_min_pw_pd_; CREATE TABLE dev_min_pw_pd_ (ID INTEGER);");
+        }
+
         public static string NewFolder()
         {
             string dir = Path.Combine(Root, Guid.NewGuid().ToString("N"));

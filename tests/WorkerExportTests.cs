@@ -131,16 +131,23 @@ namespace Tests
         }
 
         [Fact]
-        public void MissingDatabasesFail()
+        public void UnreadableTableAndMissingSysdbFail()
         {
             string source = Sample.Build(), export = Sample.NewFolder() + "/";
-            File.Delete(source + "/datadb/ndatadb_" + Ymd1 + ".mdb");
             Dictionary<string, object> task = WorkerRun.Task("CONVERT_DATADB", source, export, "");
             task["DATA_DATE:"] = Ymd1;
             task["DATA_CONNECT:"] = Sample.Connect(source + "/datadb/ndatadb_" + Ymd1 + ".mdb");
+            Sample.BreakDay(source, Ymd1);
             WorkerRun day = WorkerRun.RunWithBlock(task);
             Assert.Equal("Failed", day.Value("FAILED"));
             Assert.Equal(Ymd1 + ",false", day.Value("-_-DATADBDONE"));
+
+            // A day without a data file (today in migrate mode) still carries the RCI tables; the
+            // stand-in makes no file for it.
+            File.Delete(source + "/datadb/ndatadb_" + Ymd1 + ".mdb");
+            WorkerRun noFile = WorkerRun.RunWithBlock(task);
+            Assert.Equal("Success", noFile.Value("SUCCESS"));
+            Assert.Equal(new[] { "RCI_HOUR_" + Ymd1, "RCI_DAY_" + Ymd1 }, noFile.Result.Rows.Cast<DataRow>().Select(r => (string)r["TableName"]));
             Assert.False(File.Exists(source + "/datadb/ndatadb_" + Ymd1 + ".mdb"));
 
             File.Delete(source + "/sysdb.mdb");

@@ -4,6 +4,8 @@
 set -uo pipefail
 cd "$(dirname "$0")/.."
 export MONO_IOMAP=all
+# cmd.exe and java.exe, which DbMigrate starts by name (stubs/bin).
+export PATH="$PWD/stubs/bin:$PATH"
 dotnet build BackEnd.slnx -nologo -v q || exit 1
 bash stubs/sample/mariadb.sh || exit 1
 if [ -z "${DISPLAY:-}" ]; then

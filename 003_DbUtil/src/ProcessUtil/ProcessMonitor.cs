@@ -26,7 +26,8 @@ namespace ProcessUtil
             try
             {
                 ProcessStartInfo psi = new ProcessStartInfo(exe, args);
-                psi.WorkingDirectory = workDir;
+                // Mono cannot start a program in a folder written with '\' where '/' separates.
+                psi.WorkingDirectory = workDir.Replace('\\', System.IO.Path.DirectorySeparatorChar);
                 psi.UseShellExecute = false;
                 psi.CreateNoWindow = !showWindow;
                 psi.RedirectStandardOutput = true;

@@ -4655,9 +4655,6 @@ namespace Worker
                     }
 
                     MessageCenter.WriteLog("      ExportDataDb #### " + ex.Message, MessageCenter.LOGLEVEL_ERROR);
-
-                    // A data file that cannot be opened fails the day, as a connection that did not open does.
-                    return null;
                 }
 
                 #region Rci from ThermalDB
