@@ -12,8 +12,7 @@ namespace Tests
     /// <summary>DbMigrate's export run, with MigrateTask.exe as the worker.</summary>
     public class DbMigrateRunTests
     {
-        private static readonly string Ymd1 = Sample.Day1.ToString("yyyyMMdd");
-        private static readonly string Ymd2 = Sample.Day2.ToString("yyyyMMdd");
+        private static readonly string Ymd1 = Sample.Ymd1, Ymd2 = Sample.Ymd2;
 
         private static string ExportFolder(Gui gui)
         {

@@ -205,14 +205,12 @@ namespace Tests
 
         private static string[] Lines(ListBox listBox)
         {
+            List<string> items = new List<string>();
+            foreach (object item in listBox.Items)
             {
-                List<string> items = new List<string>();
-                foreach (object item in listBox.Items)
-                {
-                    items.Add(item.ToString());
-                }
-                return items.ToArray();
+                items.Add(item.ToString());
             }
+            return items.ToArray();
         }
 
         /// <summary>A field of the form as text, e.g. _running or _exportTo.</summary>

@@ -13,8 +13,7 @@ namespace Tests
     /// <summary>ProcessManager running MigrateTask.exe workers through ProcessCaller, as DbMigrate uses it.</summary>
     public class ProcessManagerTests
     {
-        private static readonly string Ymd1 = Sample.Day1.ToString("yyyyMMdd");
-        private static readonly string Ymd2 = Sample.Day2.ToString("yyyyMMdd");
+        private static readonly string Ymd1 = Sample.Ymd1, Ymd2 = Sample.Ymd2;
         private readonly ConcurrentQueue<string> _keys = new ConcurrentQueue<string>();
 
         private ProcessContext Context(string identity, Dictionary<string, object> task, bool useMMF = true)

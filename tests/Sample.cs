@@ -17,6 +17,7 @@ namespace Tests
         public static readonly string Root = Path.Combine(Path.GetTempPath(), "backend-tests");
         public static readonly DateTime Day1 = DateTime.Today.AddDays(-2);
         public static readonly DateTime Day2 = DateTime.Today.AddDays(-1);
+        public static readonly string Ymd1 = Day1.ToString("yyyyMMdd"), Ymd2 = Day2.ToString("yyyyMMdd");
 
         public static string Connect(string mdb)
         {

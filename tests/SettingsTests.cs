@@ -17,7 +17,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ConfigAndTreeConfigRoundTrip()
+        public void SettingsFilesRoundTrip()
         {
             string file = TempFile();
             Dictionary<string, string> config = new Dictionary<string, string>()
@@ -38,6 +38,16 @@ namespace Tests
             Assert.Equal(tree["20160101"], back["20160101"]);
             // A file of another type is no config: LoadConfig answers null.
             Assert.Null(Common.LoadConfig(file));
+
+            // gardero_info.xml: DbMigrate's bindings with their table counts (public fields).
+            DbMigrate.gardeRoInfo info = new DbMigrate.gardeRoInfo() { installPath = "C:\\src\\", exportPath = "C:\\src\\migrate\\" };
+            info.sysSummaryInfo["DEVICE"] = new DbMigrate.CsvInfo("DEVICE");
+            info.sysSummaryInfo["DEVICE"].Set(2, 120, 34, 0, "2016-01-01");
+            Common.SaveConfigObject(file, new Dictionary<string, DbMigrate.gardeRoInfo>() { { "C:\\src\\", info } }, "PathBinder");
+            DbMigrate.gardeRoInfo infoBack = ((Dictionary<string, DbMigrate.gardeRoInfo>)Common.LoadConfigObject(file))["C:\\src\\"];
+            Assert.Equal(info.exportPath, infoBack.exportPath);
+            DbMigrate.CsvInfo device = infoBack.sysSummaryInfo["DEVICE"];
+            Assert.Equal(new object[] { "DEVICE", 2L, 120L, 34L, "20160101" }, new object[] { device._tblName, device._tblRows, device._tblCsvSize, device._tblColumns, device._tblDay });
             File.Delete(file);
             Assert.Null(Common.LoadConfig(file));
         }

@@ -11,8 +11,7 @@ namespace Tests
     /// <summary>MigrateTask.exe's exports on the sample installation, started as DbMigrate starts it.</summary>
     public class WorkerExportTests
     {
-        private static readonly string Ymd1 = Sample.Day1.ToString("yyyyMMdd");
-        private static readonly string Ymd2 = Sample.Day2.ToString("yyyyMMdd");
+        private static readonly string Ymd1 = Sample.Ymd1, Ymd2 = Sample.Ymd2;
 
         private static string Csv(string export, string relative)
         {
