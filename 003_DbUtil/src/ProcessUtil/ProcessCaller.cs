@@ -94,7 +94,6 @@ namespace ProcessUtil
 
         private void ReadOutput()
         {
-            DataTable inline = null;
             try
             {
                 string line;
@@ -131,7 +130,7 @@ namespace ProcessUtil
                     }
                     else if (tag.StartsWith("RESULT_"))
                     {
-                        inline = ReadInlineTable(inline, tag, value);
+                        ReadInlineTable(tag, value);
                     }
                     else if (tag == "SUCCESS" || tag == "FAILED")
                     {
@@ -159,9 +158,10 @@ namespace ProcessUtil
         }
 
         /// <summary>A table sent as RESULT_COLNAME, _COLTYPE, _UNIKEY, _DEFAULT and _ROW lines, joined by ",".</summary>
-        private DataTable ReadInlineTable(DataTable table, string tag, string value)
+        private void ReadInlineTable(string tag, string value)
         {
             string[] parts = value.Split(',');
+            DataTable table = _resultTable;
             if (tag == "RESULT_COLNAME")
             {
                 table = new DataTable("QueryResult");
@@ -202,7 +202,6 @@ namespace ProcessUtil
                 }
                 table.Rows.Add(row);
             }
-            return table;
         }
 
         public bool isProcessExited()
