@@ -94,8 +94,9 @@ namespace Tests
         public void StopKeepsPackedDaysAndTheNextRunResumes()
         {
             string source = Sample.Build();
-            // A large second day keeps its worker busy while the test stops the run.
-            Sample.Sql(source + "/datadb/ndatadb_" + Ymd2 + ".mdb", "WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i + 1 FROM n WHERE i < 300000) "
+            // A large second day keeps its worker busy while the test stops the run, longer than
+            // the 3 seconds a stopped worker is given to end by itself.
+            Sample.Sql(source + "/datadb/ndatadb_" + Ymd2 + ".mdb", "WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i + 1 FROM n WHERE i < 1000000) "
                 + "INSERT INTO dev_min_pw_pd_ SELECT 1, 1.5, 0.1, '" + Sample.Day2.ToString("yyyy-MM-dd") + " 00:02:00' FROM n");
             string export;
             long allRows;
@@ -163,6 +164,54 @@ namespace Tests
                 RunToEnd(gui);
                 Assert.True(File.Exists(chosen + "/" + Ymd1 + "dailybackup.bak"));
                 Assert.True(File.Exists(chosen + "/" + Ymd2 + "dailybackup.bak"));
+            }
+        }
+
+        [Fact]
+        public void NewDayStartsTheNextExportByItself()
+        {
+            // The program waits until 1 o'clock before its daily run.
+            if (DateTime.Now.Hour < 1)
+            {
+                return;
+            }
+            string source = Sample.Build();
+            using (Gui gui = Gui.Start(Gui.Monitor(source)))
+            {
+                RunToEnd(gui);
+                // The status as the run of a day before left it: history up to the day before yesterday.
+                string export = ExportFolder(gui), manage = export + ".migrate/";
+                Dictionary<string, string> status = Common.LoadConfig(manage + "data_status.xml");
+                status.Remove(Ymd2);
+                status["HISTORY_END"] = Ymd1;
+                Common.SaveConfig(manage + "data_status.xml", status, "DataStatus");
+                Dictionary<string, Dictionary<string, string>> logStatus = Common.LoadTreeConfig(manage + "log_status.xml");
+                logStatus.Remove(Ymd2);
+                Common.SaveTreeConfig(manage + "log_status.xml", logStatus, "LogStatus");
+                File.Delete(export + Ymd2 + "dailybackup.bak");
+                // The program sat idle since yesterday; no click follows.
+                gui.SetField("lastTimer", DateTime.Now.AddDays(-1).ToString());
+                Assert.True(gui.WaitForLog("Exported " + Sample.Day2.ToString("yyyy-MM-dd") + ".", 2));
+                Assert.True(File.Exists(export + Ymd2 + "dailybackup.bak"));
+                Assert.Single(gui.Items("listBoxUserLog"), l => l.Contains("Exported " + Sample.Day1.ToString("yyyy-MM-dd")));
+                Assert.True(gui.WaitForLog("History is exported; ready to export today and the system database.", 2));
+            }
+        }
+
+        [Fact]
+        public void CloseIsRefusedWhileTheRunGoesOn()
+        {
+            string source = Sample.Build();
+            using (Gui gui = Gui.Start(Gui.Monitor(source)))
+            {
+                Assert.True(gui.WaitForLog("checked; ready to export."));
+                gui.Click("buttonStart_Click");
+                gui.Close();
+                // WaitFor fails at once if the window has closed.
+                Assert.True(gui.WaitFor("listBoxSummary", "Total rows converted"));
+                Assert.Contains("Stop the export before closing the program.", gui.Messages());
+                Assert.True(File.Exists(ExportFolder(gui) + Ymd1 + "dailybackup.bak"));
+                Assert.True(File.Exists(ExportFolder(gui) + Ymd2 + "dailybackup.bak"));
             }
         }
 

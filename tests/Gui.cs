@@ -171,6 +171,12 @@ namespace Tests
             _form.BeginInvoke(new Action(() => method.Invoke(_form, new object[] { _form, EventArgs.Empty })));
         }
 
+        /// <summary>Asks the form to close, as the window's close box does.</summary>
+        public void Close()
+        {
+            _form.BeginInvoke(new Action(() => _form.Close()));
+        }
+
         public string Text(string control)
         {
             return OnUi(() => ((Control)Member(control)).Text);
