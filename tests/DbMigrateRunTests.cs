@@ -210,8 +210,9 @@ namespace Tests
                 // WaitFor fails at once if the window has closed.
                 Assert.True(gui.WaitFor("listBoxSummary", "Total rows converted"));
                 Assert.Contains("Stop the export before closing the program.", gui.Messages());
-                Assert.True(File.Exists(ExportFolder(gui) + Ymd1 + "dailybackup.bak"));
-                Assert.True(File.Exists(ExportFolder(gui) + Ymd2 + "dailybackup.bak"));
+                string export = ExportFolder(gui);
+                Assert.True(File.Exists(export + Ymd1 + "dailybackup.bak"));
+                Assert.True(File.Exists(export + Ymd2 + "dailybackup.bak"));
             }
         }
 
