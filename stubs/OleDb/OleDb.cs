@@ -2,7 +2,7 @@
 // Windows: Mono does not implement OleDb. Each "Data Source=...mdb" is a SQLite file at that path,
 // read through Mono.Data.Sqlite; the password part of the string is not used. The Jet SQL the code
 // sends is answered as Jet would: #date# literals, FORMAT(x, 'yyyymmdd' / 'yyyy-mm-dd' /
-// 'yyyy-mm-dd hh:nn:ss'), CInt, CLng, CBool and Len. Only the members the code calls.
+// 'yyyy-mm-dd hh:nn:ss'), CInt, CLng, CBool, Len and Int. Only the members the code calls.
 using System.Data.Common;
 using System.Globalization;
 using System.IO;
@@ -37,6 +37,7 @@ namespace System.Data.OleDb
             SqliteFunction.RegisterFunction(typeof(JetCLng));
             SqliteFunction.RegisterFunction(typeof(JetCBool));
             SqliteFunction.RegisterFunction(typeof(JetLen));
+            SqliteFunction.RegisterFunction(typeof(JetInt));
         }
 
         public OleDbConnection()
@@ -240,6 +241,16 @@ namespace System.Data.OleDb
         public override object Invoke(object[] args)
         {
             return args[0] == null || args[0] is DBNull ? (object)DBNull.Value : (long)Math.Round(Convert.ToDouble(args[0], CultureInfo.InvariantCulture));
+        }
+    }
+
+    /// <summary>Int takes the floor: Int(-0.5) is -1.</summary>
+    [SqliteFunction(Name = "INT", Arguments = 1, FuncType = FunctionType.Scalar)]
+    internal class JetInt : SqliteFunction
+    {
+        public override object Invoke(object[] args)
+        {
+            return args[0] == null || args[0] is DBNull ? (object)DBNull.Value : (long)Math.Floor(Convert.ToDouble(args[0], CultureInfo.InvariantCulture));
         }
     }
 

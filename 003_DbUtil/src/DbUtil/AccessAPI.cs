@@ -243,13 +243,11 @@ namespace DbUtil
                         if (command != null)
                         {
                             command.CommandType = CommandType.Text;
-                            command.CommandText = "SELECT count(*) FROM " + str;
+                            command.CommandText = "SELECT count(*) FROM [" + str + "]";
                             object obj2 = command.ExecuteScalar();
                             if ((obj2 != null) && (obj2 != DBNull.Value))
                             {
-                                // Each table count is converted to Int32, while the running total
-                                // is kept as a long.
-                                num += Convert.ToInt32(obj2);
+                                num += Convert.ToInt64(obj2);
                             }
                             // Disposed on every pass. The finally disposes the last command
                             // created a second time.

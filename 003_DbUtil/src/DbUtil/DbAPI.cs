@@ -456,8 +456,9 @@ namespace DbUtil
 					}
 				}
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
+				MessageCenter.WriteLog("GetLogAllDates: " + ex.Message, 1);
 			}
 			finally
 			{
@@ -1047,7 +1048,7 @@ namespace DbUtil
 					}
 
 					Hashtable file_header_info = new Hashtable();
-					using (BinaryReader fileReader = new BinaryReader(File.Open(bakPath, FileMode.Open)))
+					using (BinaryReader fileReader = new BinaryReader(File.Open(bakPath, FileMode.Open, FileAccess.Read, FileShare.Read)))
 					{
 						byte[] versionBuf = new byte[1024];
 						int len = 0;
@@ -1068,19 +1069,19 @@ namespace DbUtil
 							string valHead = "";
 							if (strAscii.IndexOf("##") > 0)
 							{
-								valHead = strAscii.Substring(23);
+								valHead = strAscii;
 								int pos = valHead.LastIndexOf("##");
 								valHead = valHead.Substring(0, pos);
 							}
 							else if (strAscii.EndsWith("#"))
 							{
-								valHead = strAscii.Substring(23);
+								valHead = strAscii;
 								int pos = valHead.LastIndexOf("#");
 								valHead = valHead.Substring(0, pos);
 							}
 							else
 							{
-								valHead = strAscii.Substring(23);
+								valHead = strAscii;
 							}
 							string[] all_params = valHead.Split(new String[] { PARA_DELIMIT + "" }, StringSplitOptions.RemoveEmptyEntries);
 							foreach (var eachParam in all_params)
@@ -1203,11 +1204,17 @@ namespace DbUtil
 				ZipOutputStream s = new ZipOutputStream(File.Create(mdbZipFilePath));
 				if (s != null)
 				{
-					s.SetLevel(2);
-					Common.ZipFolder(srcFolder2Zip, s);
-					s.Finish();
-					s.Close();
-					s.Dispose();
+					try
+					{
+						s.SetLevel(2);
+						Common.ZipFolder(srcFolder2Zip, s);
+						s.Finish();
+					}
+					finally
+					{
+						s.Close();
+						s.Dispose();
+					}
 
 					int len = 0;
 					bool orig_version = false;

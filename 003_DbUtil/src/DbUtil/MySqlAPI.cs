@@ -111,12 +111,12 @@ namespace DbUtil
                         if (cmd != null)
                         {
                             cmd.CommandType = CommandType.Text;
-                            cmd.CommandText = @"SELECT count(*) FROM " + table;
+                            cmd.CommandText = @"SELECT count(*) FROM `" + table + "`";
                             
                             object ret = cmd.ExecuteScalar();
                             if( ret != null && ret != DBNull.Value)
                             {
-                                totalRowCount += Convert.ToInt32(ret);
+                                totalRowCount += Convert.ToInt64(ret);
                             }
                             cmd.Dispose();
                         }

@@ -28,12 +28,12 @@ namespace EncryptUtil
 
             byte[] seed = System.Text.Encoding.ASCII.GetBytes("0123456789012345");
 
-            String src = "C:\\rlog.log";
-            String dst = "C:\\wlog.bin";
+            String src = winFolder + "rlog.log";
+            String dst = winFolder + "wlog.bin";
 
             FileCipher(seed, src, dst);
 
-            FileCipher(seed, dst, "C:\\wlog.log");
+            FileCipher(seed, dst, winFolder + "wlog.log");
         }
 
         public RC4(byte[] seed)
@@ -118,7 +118,7 @@ namespace EncryptUtil
             }
             catch (Exception e)
             {
-                ;
+                MessageCenter.WriteLog("FileCipher: " + e.Message, 1);
             }
             return false;
         }

@@ -79,6 +79,11 @@ namespace ProcessUtil
         public bool Start(int singleMode = 0)
         {
             _SingleMode = singleMode;
+            if (_semProcess != null)
+            {
+                _semProcess.Dispose();
+                _semStopManager.Dispose();
+            }
 
             _totalScheduled = 0;
             _Total = 0;
@@ -202,7 +207,7 @@ namespace ProcessUtil
                 for (int j = 0; j < tbl.Columns.Count; j++)
                 {
                     strColumnName += strDelimiter;
-                    if (tbl.Columns[j].DataType == Type.GetType("System.DateTime"))
+                    if (tbl.Columns[j].DataType == Type.GetType("System.DateTime") && !tbl.Rows[i].IsNull(j))
                     {
                         strColumnName += ((DateTime)tbl.Rows[i].ItemArray[j]).ToString("yyyy-MM-dd HH:mm:ss"); // 2015-11-28 15:39:21
                     }
@@ -464,6 +469,7 @@ namespace ProcessUtil
                         continue;
 
                     ProcessCaller process = _RunningProcess[i];
+                    bool counted = false;
 
                     try
                     {
@@ -525,7 +531,6 @@ namespace ProcessUtil
                         // result part
                         if (finished)
                         {
-                            Interlocked.Increment(ref manager._Finished);
                             var resultCode = process.getResultCode();
                             if (resultCode > 0)
                             {
@@ -540,8 +545,15 @@ namespace ProcessUtil
                             }
 
                             DataTable tbl = process.getResultTable();
-                            if ((tbl != null) && (_ResultTables != null))
-                                _ResultTables[identity] = process.getResultTable();
+                            lock (_lockManager)
+                            {
+                                if ((tbl != null) && (_ResultTables != null))
+                                    _ResultTables[identity] = process.getResultTable();
+                            }
+                            // Counted once its status and result are stored, so IsAllDone never
+                            // holds before they can be read.
+                            Interlocked.Increment(ref manager._Finished);
+                            counted = true;
 
                             // fetch all log before clean;
                             String rest;
@@ -574,7 +586,11 @@ namespace ProcessUtil
                                 _RunningProcess[i].Terminate(3000);
                             }
                             _RunningProcess[i] = null;
+                            if ((_WorkerTiming[i].Count & 1) != 0) // started but not finished
+                                _WorkerTiming[i].Add(Environment.TickCount);
                         }
+                        if (!counted)
+                            Interlocked.Increment(ref manager._Finished);
                         manager._semProcess.Release();
                     }
 

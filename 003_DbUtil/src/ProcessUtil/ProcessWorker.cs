@@ -76,8 +76,8 @@ namespace ProcessUtil
                     countdown.Start((object)timeout);
                 }
 
-                // The method only ever returns true. A timeout ends the process instead of
-                // returning false.
+                // False is returned only when the input has ended. A timeout ends the process
+                // instead of returning false.
                 try
                 {
                     string line = _standardInput.ReadLine();
@@ -92,6 +92,8 @@ namespace ProcessUtil
                     catch (Exception)
                     {
                     }
+                    if (line == null) // the parent has closed its end
+                        return false;
 
                     line = line.Trim();
                     line = line.Replace("\r", "");
@@ -200,6 +202,8 @@ namespace ProcessUtil
                             catch (Exception)
                             {
                             }
+                            if (line == null) // the parent has closed its end
+                                break;
 
                             line = line.Trim();
                             line = line.Replace("\r", "");
@@ -228,7 +232,7 @@ namespace ProcessUtil
             {
                 MessageCenter.WriteLog(1, ex.Message + ex.StackTrace);
             }
-            // Reached only when there is no input stream or an error escapes the loop.
+            // Reached when there is no input stream, the input has ended, or an error escapes the loop.
             return false;
         }
 
@@ -439,9 +443,8 @@ namespace ProcessUtil
                     for (int i = 0; i < tbl.Columns.Count; i++)
                     {
                         line += strDelimiter;
-                        // DateTime values drop fractional seconds. A DBNull in a DateTime column
-                        // makes the cast throw. In other columns, DBNull becomes an empty string.
-                        if (tbl.Columns[i].DataType == typeof(DateTime))
+                        // DateTime values drop fractional seconds. DBNull becomes an empty string.
+                        if (tbl.Columns[i].DataType == typeof(DateTime) && !tbl.Rows[k].IsNull(i))
                         {
                             DateTime dt = (DateTime)(tbl.Rows[k].ItemArray[i]);
                             line += dt.ToString("yyyy-MM-dd HH:mm:ss");
@@ -539,7 +542,7 @@ namespace ProcessUtil
                 for (int i = 0; i < tbl.Columns.Count; i++)
                 {
                     line += strDelimiter;
-                    if (tbl.Columns[i].DataType == typeof(DateTime))
+                    if (tbl.Columns[i].DataType == typeof(DateTime) && !tbl.Rows[k].IsNull(i))
                     {
                         DateTime dt = (DateTime)(tbl.Rows[k].ItemArray[i]);
                         line += dt.ToString("yyyy-MM-dd HH:mm:ss");

@@ -66,13 +66,11 @@ namespace ProcessUtil
                     PublicUtil.MessageCenter.WriteLog(strKey, PublicUtil.MessageCenter.LOGLEVEL_INFO);
                     // If the mapping can't be opened, the error is logged and dictionary stays
                     // null, so the worker falls back to waiting on the parent.
-                    MemoryMappedFile mmf_Key = MemoryMappedFile.OpenExisting(strKey, MemoryMappedFileRights.Read);
-                    if (mmf_Key != null)
+                    using (MemoryMappedFile mmf_Key = MemoryMappedFile.OpenExisting(strKey, MemoryMappedFileRights.Read))
                     {
                         // Offset 0 with size 0 maps from the start to the end of the mapping, and
                         // the whole view is read as the parameter XML.
-                        MemoryMappedViewStream stream_Key = mmf_Key.CreateViewStream(0, 0, MemoryMappedFileAccess.Read);
-                        if (stream_Key != null)
+                        using (MemoryMappedViewStream stream_Key = mmf_Key.CreateViewStream(0, 0, MemoryMappedFileAccess.Read))
                         {
                             BinaryReader br_Key = new BinaryReader(stream_Key);
                             byte[] xmlByteArray = br_Key.ReadBytes((int)stream_Key.Length);
@@ -84,7 +82,6 @@ namespace ProcessUtil
                                 dictionary = (Dictionary<string, object>)CustomXmlDeserializer.Deserialize(xml, WriteMode.IncludeAllMembersAndTheirHierarchy, new TestMeTypeConverter());
                             }
                         }
-                        mmf_Key.Dispose();
                     }
                 }
             }

@@ -206,14 +206,14 @@ namespace PublicUtil
             string ts = "";
             long left = (long)mills;
 
-            // Each unit is printed only when the remainder is strictly greater than it, so exactly
-            // 1000 ms prints as "00:00:00.1000". 90061001 ms gives "1 01:01:01.001".
-            if (left > 1000 * 3600 * 24)
+            // Each unit is printed once the remainder reaches it, so exactly 1000 ms prints as
+            // "00:00:01.000". 90061001 ms gives "1 01:01:01.001".
+            if (left >= 1000 * 3600 * 24)
             {
                 ts += string.Format("{0} ", left / (1000 * 3600 * 24));
                 left %= (1000 * 3600 * 24);
             }
-            if (left > 1000 * 3600)
+            if (left >= 1000 * 3600)
             {
                 ts += string.Format("{0:00}:", left / (1000 * 3600));
                 left %= (1000 * 3600);
@@ -221,7 +221,7 @@ namespace PublicUtil
             else
                 ts += "00:";
 
-            if (left > 1000 * 60)
+            if (left >= 1000 * 60)
             {
                 ts += string.Format("{0:00}:", left / (1000 * 60));
                 left %= (1000 * 60);
@@ -229,7 +229,7 @@ namespace PublicUtil
             else
                 ts += "00:";
 
-            if (left > 1000)
+            if (left >= 1000)
             {
                 ts += string.Format("{0:00}", left / (1000));
                 left %= (1000);
@@ -372,16 +372,15 @@ namespace PublicUtil
                     shmName,
                     pcb.Length
                     );
-                // The writer and view stream are left open. The map stays alive only while the
-                // returned object is undisposed, so the caller must hold it until the child has
-                // read it.
+                // The map stays alive only while the returned object is undisposed, so the caller
+                // must hold it until the child has read it.
                 if (mmf != null)
                 {
-                    System.IO.MemoryMappedFiles.MemoryMappedViewStream stream = mmf.CreateViewStream();
-                    if (stream != null)
+                    using (System.IO.MemoryMappedFiles.MemoryMappedViewStream stream = mmf.CreateViewStream())
                     {
                         BinaryWriter bw = new BinaryWriter(stream);
                         bw.Write(pcb);
+                        bw.Flush();
                     }
                 }
                 // Returns null on any failure, and shmName may already hold a new GUID in that
@@ -428,22 +427,23 @@ namespace PublicUtil
             }
         }
         /// <summary>
-        /// Recurses into subfolders before adding this folder's files. Files with the same name in
-        /// different folders therefore become separate entries with identical names.
+        /// Recurses into subfolders before adding this folder's files. A file in a subfolder is
+        /// entered under its path below rootFolder, the folder first given.
         /// </summary>
-        public static void ZipFolder(string CurrentFolder, ICSharpCode.SharpZipLib.Zip.ZipOutputStream zStream)
+        public static void ZipFolder(string CurrentFolder, ICSharpCode.SharpZipLib.Zip.ZipOutputStream zStream, string rootFolder = null)
         {
+            if (rootFolder == null)
+                rootFolder = CurrentFolder;
             string[] dir = Directory.GetDirectories(CurrentFolder);
 
             foreach (string folder in dir)
             {
-                ZipFolder(folder, zStream);
+                ZipFolder(folder, zStream, rootFolder);
             }
 
-            // Substring at the string's own length always returns empty, so relativePath is always
-            // "/". The length check below is then never true, and every file goes into the zip at
-            // its root by file name only.
-            string relativePath = CurrentFolder.Substring(CurrentFolder.Length) + "/";
+            // The path below rootFolder with "/" separators, so relativePath is "/" for rootFolder
+            // itself, whose files go into the zip at its root by file name only.
+            string relativePath = CurrentFolder.Substring(rootFolder.Length).Replace("\\", "/").Trim('/') + "/";
             if (relativePath.Length > 1)
             {
                 ICSharpCode.SharpZipLib.Zip.ZipEntry entry = new ICSharpCode.SharpZipLib.Zip.ZipEntry(relativePath);
@@ -588,13 +588,14 @@ namespace PublicUtil
 
 
         /// <summary>
-        /// Static and never cleared, so lines from every call build up and are shared across
-        /// threads.
+        /// The lines of the last call, added under its lock by the output and error threads.
         /// </summary>
         private static List<string> output = new List<string>();
         public static bool IsJavaInstalled()
         {
             bool ret = false;
+            lock (output)
+                output.Clear();
 
             // setup Java start info
             Process pProcess = new Process();
@@ -615,7 +616,8 @@ namespace PublicUtil
                 DataReceivedEventHandler h = (s, e) =>
                 {
                     if (e.Data != null)
-                        output.Add(e.Data);
+                        lock (output)
+                            output.Add(e.Data);
                 };
                 pProcess.OutputDataReceived += h;
                 pProcess.ErrorDataReceived += h;
@@ -633,6 +635,10 @@ namespace PublicUtil
             }
             catch
             {
+            }
+            finally
+            {
+                pProcess.Dispose();
             }
             
             return ret;

@@ -180,6 +180,7 @@ namespace PublicUtil
                     _lockLog.WaitOne();
                     _lockLog.ReleaseMutex();
                 }
+                mutex.Dispose();
             }
             catch (Exception)
             {

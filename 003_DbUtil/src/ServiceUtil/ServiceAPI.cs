@@ -88,7 +88,7 @@ namespace ServiceUtil
                     PathName = PathName.Replace("\"", "");
 
                     // for JAVA service
-                    if (PathName.StartsWith("java.exe", StringComparison.InvariantCultureIgnoreCase))
+                    if (PathName.StartsWith("java.exe", StringComparison.InvariantCultureIgnoreCase) || PathName.Replace("/", "\\").IndexOf("\\java.exe", StringComparison.InvariantCultureIgnoreCase) >= 0)
                     {
                         int pos = PathName.IndexOf("-Dwrapper.working.dir=",  0, PathName.Length, StringComparison.InvariantCultureIgnoreCase);
                         if (pos >= 0)

@@ -144,7 +144,7 @@ namespace Worker
             // TAUTHENPWD
             {"TAUTHENPWD", new Dictionary<string, Dictionary<string, string>>() { { "EventSNMPAuthPsw", null } } },
             // TPRIVACY
-            {"TPRIVACY", new Dictionary<string, Dictionary<string, string>>() { { "EventSNMPAuthProt", new Dictionary<string, string>(){{"None", "0"}, {"MD5", "1"}, {"AES", "2"} } } } },
+            {"TPRIVACY", new Dictionary<string, Dictionary<string, string>>() { { "EventSNMPPrivProt", new Dictionary<string, string>(){{"None", "0"}, {"MD5", "1"}, {"AES", "2"} } } } },
             // TPRIVACYPWD
             {"TPRIVACYPWD", new Dictionary<string, Dictionary<string, string>>() { { "EventSNMPPrivPsw", null } } },
             // TRAPPORT
@@ -1927,7 +1927,7 @@ namespace Worker
                                 {
                                     newFile = false;
 
-                                    if (stbTotal.Length > 0 && writer != null)
+                                    if (writer != null)
                                     {
                                         totalLogSize += stbTotal.Length;
 
@@ -1982,6 +1982,8 @@ namespace Worker
                                         // written to log_status.xml only at the end, after the
                                         // last file is closed.
                                         log_status[keyDate] = stat;
+                                        // The new day's file counts its own records.
+                                        lLastLogCount = 0;
 
                                         // Each day is announced to the parent once as
                                         // WorkingLogDate, in yyyy-MM-dd form. The parent receives
@@ -2607,6 +2609,8 @@ namespace Worker
 
                 int cntFail1 = 0;
 
+                dr.Close();
+                cmd.Dispose();
                 cmd = new OleDbCommand("SELECT uid, did FROM udp", con);
                 dr = cmd.ExecuteReader();
                 while (dr.Read())
@@ -2663,6 +2667,8 @@ namespace Worker
 
                 int cntFail2 = 0;
 
+                dr.Close();
+                cmd.Dispose();
                 cmd = new OleDbCommand("SELECT uid, gid FROM ugp", con);
                 dr = cmd.ExecuteReader();
                 while (dr.Read())
@@ -2988,6 +2994,8 @@ namespace Worker
 
                 int errorCount2 = 0;
 
+                dr.Close();
+                cmd.Dispose();
                 cmd = new OleDbCommand("SELECT group_id,grouptype,dest_id FROM group_detail", con);
                 dr = cmd.ExecuteReader();
                 while (dr.Read())
@@ -3517,7 +3525,7 @@ namespace Worker
                 // Global Variables rearragement after sys_para
                 {
                     // Snmp
-                    if (mapValues.ContainsKey("SNMP_VER"))
+                    if (!string.IsNullOrEmpty(mapValues["SNMP_VER"]))
                     {
                         mapKeyValues["snmpagtversion"] = mapValues["SNMP_VER"];
 
@@ -3529,14 +3537,14 @@ namespace Worker
                     }
 
                     // ECVol
-                    if (mapValues.ContainsKey("ENERGYTYPE"))
+                    if (!string.IsNullOrEmpty(mapValues["ENERGYTYPE"]))
                     {
                         int tmp = Convert.ToInt32(mapValues["ENERGYTYPE"]);
 
                         mapKeyValues["ECVolType"] = tmp + "";
                     }
 
-                    if (mapValues.ContainsKey("ENERGYVALUE"))  //0; 0.0; 220; -220
+                    if (!string.IsNullOrEmpty(mapValues["ENERGYVALUE"]))  //0; 0.0; 220; -220
                     {
                         double tmp = Convert.ToDouble(mapValues["ENERGYVALUE"]);
 
@@ -3544,7 +3552,7 @@ namespace Worker
                     }
 
                     // DeviceID -> DevCODE
-                    if (mapValues.ContainsKey("ENERGYDEVICE"))
+                    if (!string.IsNullOrEmpty(mapValues["ENERGYDEVICE"]))
                     {
                         Int64 intValue = Convert.ToInt64(mapValues["ENERGYDEVICE"]);
                         if (DbAPI._cvtDevID.Contains(intValue))
@@ -3554,7 +3562,7 @@ namespace Worker
                     }
 
                     // Trap
-                    if (mapValues.ContainsKey("TSNMP_VER"))
+                    if (!string.IsNullOrEmpty(mapValues["TSNMP_VER"]))
                     {
                         int tmp = Convert.ToInt32(mapValues["TSNMP_VER"]);
                         // Trap version 1 enables only v1/v2 and drops the user name. Any other
@@ -3576,7 +3584,7 @@ namespace Worker
                     }
 
                     // Room
-                    if (mapValues.ContainsKey("RESOLUTION"))
+                    if (!string.IsNullOrEmpty(mapValues["RESOLUTION"]))
                     {
                         // The room-size code is stored for ExportSysdbDCTree: 0 is small, 1 is
                         // big, 2 is medium.
@@ -5318,9 +5326,8 @@ namespace Worker
             }
             else
             {
-                // In Access the value is rounded to a whole number by CLng before scaling. MySQL
-                // scales first and then takes the floor.
-                sql = "SELECT CInt(-2546) as ID,CLng(10000)*CLng(RCI_HIGH) as RCI_HIGH,CLng(10000)*CLng(RCI_LO) as RCI_LO,FORMAT(INSERT_TIME, 'yyyy-mm-dd hh:nn:ss') as INSERT_TIME FROM RCI_HOURLY WHERE " + filter;
+                // As in MySQL, the value is scaled first and then floored (Int).
+                sql = "SELECT CInt(-2546) as ID,Int(10000*RCI_HIGH) as RCI_HIGH,Int(10000*RCI_LO) as RCI_LO,FORMAT(INSERT_TIME, 'yyyy-mm-dd hh:nn:ss') as INSERT_TIME FROM RCI_HOURLY WHERE " + filter;
             }
 
             if (countOnly)
@@ -5360,7 +5367,7 @@ namespace Worker
             }
             else
             {
-                sql = "SELECT CInt(-2546) as ID,CLng(10000)*CLng(RCI_HIGH) as RCI_HIGH,CLng(10000)*CLng(RCI_LO) as RCI_LO FROM RCI_DAILY WHERE " + filter;
+                sql = "SELECT CInt(-2546) as ID,Int(10000*RCI_HIGH) as RCI_HIGH,Int(10000*RCI_LO) as RCI_LO FROM RCI_DAILY WHERE " + filter;
             }
 
             if (countOnly)
