@@ -785,7 +785,7 @@ public partial class DbMigrate : Form
                             // Remove backup, Gap creation -- remove anything after gap
                             try
                             {
-                                string filename = String.Format("{0}dailybackup.bak", allDays[i]);
+                                string filename = String.Format("{0}{1}dailybackup.bak", _exportTo, allDays[i]);
                                 if (File.Exists(filename))
                                 {
                                     MessageCenter.WriteLog(3, "Delete backup because of gap: " + filename);
@@ -1023,7 +1023,7 @@ public partial class DbMigrate : Form
 		toolTip.SetToolTip(this.textBoxEstimate, getString("hintEstimate"));
 		toolTip.SetToolTip(this.textBoxDaysLeft, getString("hintDaysLeft"));
 		toolTip.SetToolTip(this.textBoxTotalDays, getString("hintTotalDays"));
-		toolTip.SetToolTip(this.textBoxExportTo, getString("hintElapsed"));
+		toolTip.SetToolTip(this.textBoxExportTo, getString("hintExportTo"));
 		buttonStart.BringToFront();
         checkBoxMigrate.BringToFront();
 
@@ -1074,15 +1074,17 @@ public partial class DbMigrate : Form
         Dictionary<string, string> allbak = new Dictionary<string, string>();
         foreach (string file in files)
         {
-            if (file.Length > 8)
+            string name = Path.GetFileName(file);
+            if (name.Length > 8)
             {
-                allbak[file.Substring(0, 8)] = "OK";
+                allbak[name.Substring(0, 8)] = "OK";
             }
         }
 
         string[] dirs = Directory.GetDirectories(_exportTo + @"datadb");
-        foreach (string dir in dirs)
+        foreach (string path in dirs)
         {
+            string dir = Path.GetFileName(path);
             if (PublicUtil.Common.IsInteger(dir))
             {
                 if (!dir.Equals(DateTime.Now.ToString("yyyyMMdd")) && !allbak.ContainsKey(dir))
@@ -1240,8 +1242,9 @@ public partial class DbMigrate : Form
         }
         else
         {
-            // After midnight the rescan waits until the hour is 1 or later.
-            if (Convert.ToInt32(DateTime.Now.ToString("HH")) >= 1)
+            // After midnight the rescan waits until the hour is 1 or later and no run is going on;
+            // a run's end schedules it again.
+            if (_running <= 0 && Convert.ToInt32(DateTime.Now.ToString("HH")) >= 1)
             {
                 _newDayProcess = false;
                 // It may change so we need to rescan
@@ -1381,7 +1384,7 @@ public partial class DbMigrate : Form
 			else if (line.Equals(Utility_Migrate_FailedStopService, StringComparison.InvariantCultureIgnoreCase))
 			{
 				_migrateResult = -1;
-                PostUserLog(getString("Utility_Migrate_StopService"));
+                PostUserLog(getString("Utility_Migrate_FailedStopService"));
 			}
 			else if (line.Equals(Utility_Migrate_migrating, StringComparison.InvariantCultureIgnoreCase))
 			{
@@ -1796,7 +1799,7 @@ public partial class DbMigrate : Form
             {
                 this.PostTaskLog(sLog);
 
-                for (int cnt = 0; cnt < tabControlTask.TabPages.Count; cnt++)
+                for (int cnt = 0; cnt < _logForWorkers.Count; cnt++)
                 {
                     string hhmmss = DateTime.Now.ToString("MM-dd HH:mm:ss.fff") + " ";
                     _logForWorkers[cnt].Items.Add(hhmmss + sLog);
@@ -3499,7 +3502,7 @@ public partial class DbMigrate : Form
 
 				if (String.IsNullOrEmpty(vExportTo) ||
 					(String.IsNullOrEmpty(vCPUCore) ||
-					String.IsNullOrEmpty(vWorkers)) ||
+					!PublicUtil.Common.IsInteger(vWorkers)) ||
 					String.IsNullOrEmpty(vColumnDelimiter) ||
 					String.IsNullOrEmpty(vTextEncloser))
 				{
@@ -4096,7 +4099,7 @@ public partial class DbMigrate : Form
 			{
 				if (packDay || (_dataStatus[yyyyMMdd] == 3))
 				{
-					string dayNoDash = value;
+					string dayNoDash = yyyyMMdd;
 					if (dayNoDash.IndexOf("-") < 0)
 					{
 						dayNoDash = dayNoDash.Insert(6, "-");
@@ -4142,11 +4145,11 @@ public partial class DbMigrate : Form
         others.Remove("CONVERT_END");
         while (this._running > 0)
 		{
+            string newly = null;
 			try
 			{
                 if (this._dataCompressQueue.Count > 0)
                 {
-                    string newly;
                     if (this._dataCompressQueue.TryDequeue(out newly))
 					{
                         string type = newly.Substring(0,3);
@@ -4167,7 +4170,10 @@ public partial class DbMigrate : Form
 						}
 
                         MessageCenter.WriteLog(2, "Creating package ..., " + day);
-                        DbUtil.DbAPI.BuildDailyBackup(this._exportTo, this._exportTo + eco_bak, day, type, others);
+                        if (!DbUtil.DbAPI.BuildDailyBackup(this._exportTo, this._exportTo + eco_bak, day, type, others))
+                        {
+                            throw new IOException("The package of " + day + " was not made.");
+                        }
                         MessageCenter.WriteLog(2, "    Package done, " + day);
 
                         this.OnThreadDayPacked(day8);
@@ -4188,8 +4194,14 @@ public partial class DbMigrate : Form
 					System.Threading.Thread.Sleep(50);
 				}
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
+                // The day is not recorded as packed, so the next run exports it again.
+                MessageCenter.WriteLog(2, "    Package failed: " + ex.Message);
+                if (newly != null && !(ex is ThreadAbortException))
+                {
+                    PostUserLog(String.Format(getString("msgFailedDay"), PublicUtil.Common.GetDateString(newly.Substring(3).Replace("-", ""), true)));
+                }
 			}
 		}
 
@@ -4561,9 +4573,11 @@ public partial class DbMigrate : Form
 				};
 
 		Rectangle rect = new Rectangle(0, 0, nWidth, nHeight);
-		g.FillRectangle(new SolidBrush(Color.White), rect);
+		using (SolidBrush white = new SolidBrush(Color.White))
+			g.FillRectangle(white, rect);
 		
-		g.Clip = new Region(new System.Drawing.Rectangle(padding, 0, nWidth - padding * 2, nHeight));
+		using (Region clip = new Region(new System.Drawing.Rectangle(padding, 0, nWidth - padding * 2, nHeight)))
+			g.Clip = clip;
 		if (_ProcessManager != null)
 		{
 			List<List<long>> workload = new List<List<long>>();
@@ -4611,7 +4625,7 @@ public partial class DbMigrate : Form
 					int nPell = 0;
 					for (cnt = 0 ; cnt < workload.Count ; cnt++)
 					{
-						nPell = cnt;
+						nPell = cnt % TableColor.Length;
 
 						double y = (double)(cnt + 1) * nHeight / (workload.Count + 1);
 						for(cnt2 = 0 ; cnt2 < workload[cnt].Count / 2 ; cnt2++)
@@ -4621,6 +4635,7 @@ public partial class DbMigrate : Form
 							double x0 = _lastScaleX * (workload[cnt][cnt2 * 2 + 0] - tick) + padding;
 							double x1 = _lastScaleX * (workload[cnt][cnt2 * 2 + 1] - tick) + padding;
 							g.DrawLine(pen, (int)x0, (int)y, (int)x1, (int)y);
+							pen.Dispose();
 							
 							nPell++;
 							if (nPell >= TableColor.Length)
@@ -4646,6 +4661,7 @@ public partial class DbMigrate : Form
             return;
         }
 
+        Bitmap shown = _bmpTiming;
         _bmpTiming = new Bitmap(pictureBoxTiming.Size.Width, pictureBoxTiming.Size.Height);
         Graphics g = Graphics.FromImage(_bmpTiming);
 
@@ -4656,6 +4672,8 @@ public partial class DbMigrate : Form
         
         pictureBoxTiming.Image = _bmpTiming;
 		g.Dispose();
+        if (shown != null)
+            shown.Dispose();
     }
 
     private void pictureBoxTiming_Paint(object sender, PaintEventArgs e)

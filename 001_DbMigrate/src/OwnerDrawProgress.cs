@@ -50,6 +50,7 @@ namespace DbMigrate
                 SolidBrush bkBrush = new SolidBrush(this._backColor);
                 // The 2-pixel margin keeps the renderer's frame visible around the fill.
                 offScreen.FillRectangle(bkBrush, 2, 2, rect.Width - 4, rect.Height - 4);
+                bkBrush.Dispose();
 
                 rect.Inflate(new Size(-2, -2));
                 // The fill is scaled to Value/Maximum of the inner width. For example, a 200-pixel
@@ -63,6 +64,7 @@ namespace DbMigrate
                 // Drawn at 2,2 to line up with the rectangle shrunk above, whose own origin is
                 // ignored here.
                 offScreen.FillRectangle(brush, 2, 2, rect.Width, rect.Height);
+                brush.Dispose();
 
                 if (!string.IsNullOrEmpty(this._text))
                 {

@@ -61,7 +61,14 @@ namespace DbMigrate
                 // "runas" asks Windows for elevation. The semaphore was already released above, so
                 // the elevated copy can take it.
                 startInfo.Verb = "runas";
-                System.Diagnostics.Process.Start(startInfo);
+                try
+                {
+                    System.Diagnostics.Process.Start(startInfo);
+                }
+                catch (System.ComponentModel.Win32Exception)
+                {
+                    // The user declined the elevation prompt.
+                }
                 Application.Exit();
                 return;
             }

@@ -266,6 +266,8 @@ namespace DbMigrate
             lock (_synBinding)
             {
                 Dictionary<string, List<CsvInfo>> allTables = new Dictionary<string, List<CsvInfo>>();
+                _pathBinding = (Dictionary<string, gardeRoInfo>)Common.LoadConfigObject(_bindFile);
+                if (_pathBinding == null) _pathBinding = new Dictionary<string, gardeRoInfo>();
 
                 if (_pathBinding.ContainsKey(reEcoPath) && _pathBinding[reEcoPath].sysSummaryInfo != null)
                 {
