@@ -47,6 +47,22 @@ namespace Tests
             return entries;
         }
 
+        [Fact]
+        public void DailyBackupKeepsSubfoldersAndReadsBackItsHeader()
+        {
+            string root = Sample.NewFolder(), output = Sample.NewFolder();
+            Directory.CreateDirectory(root + "/20160101/sysdb");
+            File.WriteAllText(root + "/20160101/DATELIST", "20151231");
+            File.WriteAllText(root + "/20160101/sysdb/DEVICE.csv", "1,\"PDU\"\r\n");
+            Assert.True(DbUtil.DbAPI.BuildDailyBackup(output, root, "20160101", "DAT", new Dictionary<string, string>() { { "SOURCE", "sample" } }));
+            string header;
+            Assert.Equal(new[] { "sysdb/DEVICE.csv", "DATELIST" }, BackupEntries(output + "/20160101dailybackup.bak", out header));
+            System.Collections.Hashtable read = DbUtil.DbAPI.DecryptHeader(output + "/20160101dailybackup.bak");
+            Assert.Equal(header.Split('\u001e').Where(p => p.Contains("=")).Select(p => p.Substring(0, p.IndexOf('='))).OrderBy(k => k), read.Keys.Cast<string>().OrderBy(k => k));
+            Assert.Equal("DAILYDB", read["BAKTYPE"]);
+            Assert.Equal("sample", read["SOURCE"]);
+        }
+
         [Theory]
         [InlineData("access")]
         [InlineData("mysql")]
@@ -226,7 +242,74 @@ namespace Tests
                 RunToEnd(gui);
                 Assert.True(gui.WaitForLog("Export of " + Sample.Day2.ToString("yyyy-MM-dd") + " failed."));
                 Assert.True(gui.WaitForLog("Exported " + Sample.Day1.ToString("yyyy-MM-dd") + "."));
-                Assert.False(File.Exists(ExportFolder(gui) + Ymd2 + "dailybackup.bak"));
+                // The failed day is packed with what it has: its log.
+                string header;
+                List<string> entries = BackupEntries(ExportFolder(gui) + Ymd2 + "dailybackup.bak", out header);
+                Assert.Single(entries, e => e.StartsWith("LOG") && e.EndsWith(".log"));
+                Assert.DoesNotContain("DEV_MIN_PW_PD_" + Ymd2 + ".csv", entries);
+            }
+        }
+
+        [Fact]
+        public void DayWhosePackageCannotBeWrittenIsReportedAndNotRecorded()
+        {
+            string source = Sample.Build();
+            using (Gui gui = Gui.Start(Gui.Monitor(source)))
+            {
+                Assert.True(gui.WaitForLog("checked; ready to export."));
+                string export = gui.Text("textBoxExportTo").Replace('\\', '/');
+                // A folder takes the name of the second day's package.
+                Directory.CreateDirectory(export + Ymd2 + "dailybackup.bak");
+                RunToEnd(gui);
+                Assert.True(gui.WaitForLog("Export of " + Sample.Day2.ToString("yyyy-MM-dd") + " failed."));
+                Assert.DoesNotContain(gui.Items("listBoxUserLog"), l => l.Contains("Exported " + Sample.Day2.ToString("yyyy-MM-dd")));
+                Dictionary<string, string> status = Common.LoadConfig(export + ".migrate/data_status.xml");
+                Assert.Equal("OK", status[Ymd1]);
+                Assert.False(status.ContainsKey(Ymd2));
+            }
+        }
+
+        [Fact]
+        public void NewDayDuringARunWaitsForItsEnd()
+        {
+            // The program waits until 1 o'clock before its daily rescan.
+            if (DateTime.Now.Hour < 1)
+            {
+                return;
+            }
+            string source = Sample.Build();
+            Sample.Sql(source + "/datadb/ndatadb_" + Ymd2 + ".mdb", "WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i + 1 FROM n WHERE i < 1000000) "
+                + "INSERT INTO dev_min_pw_pd_ SELECT 1, 1.5, 0.1, '" + Sample.Day2.ToString("yyyy-MM-dd") + " 00:02:00' FROM n");
+            using (Gui gui = Gui.Start(Gui.Monitor(source)))
+            {
+                Assert.True(gui.WaitForLog("checked; ready to export."));
+                gui.Click("buttonStart_Click");
+                Assert.True(gui.WaitForLog("Exported " + Sample.Day1.ToString("yyyy-MM-dd") + "."));
+                // The clock passes into a new day while the second day is exported.
+                gui.SetField("lastTimer", DateTime.Now.AddDays(-1).ToString());
+                Assert.True(gui.WaitForLog("Exported " + Sample.Day2.ToString("yyyy-MM-dd") + "."));
+                Assert.True(File.Exists(ExportFolder(gui) + Ymd2 + "dailybackup.bak"));
+            }
+        }
+
+        [Fact]
+        public void WorkerCountMustBeANumber()
+        {
+            string source = Sample.Build();
+            using (Gui gui = Gui.Start(Gui.Monitor(source)))
+            {
+                Assert.True(gui.WaitForLog("checked; ready to export."));
+                gui.SetText("textBoxWorkers", "two");
+                gui.Click("buttonStart_Click");
+                for (int i = 0; i < 100 && gui.Messages().Length == 0; i++)
+                {
+                    System.Threading.Thread.Sleep(100);
+                }
+                Assert.Equal(new[] { "A setting is empty or not valid." }, gui.Messages());
+                Assert.True(gui.Enabled("buttonStart"));
+                gui.SetText("textBoxWorkers", "1");
+                RunToEnd(gui);
+                Assert.True(File.Exists(ExportFolder(gui) + Ymd2 + "dailybackup.bak"));
             }
         }
     }

@@ -192,6 +192,11 @@ namespace Tests
             return OnUi(() => ((Control)Member(control)).Visible);
         }
 
+        public void SetText(string control, string text)
+        {
+            OnUi(() => ((Control)Member(control)).Text = text);
+        }
+
         public void SetChecked(string checkBox, bool value)
         {
             OnUi(() => ((CheckBox)Member(checkBox)).Checked = value);

@@ -50,6 +50,19 @@ namespace Tests
             Assert.Equal(new object[] { "DEVICE", 2L, 120L, 34L, "20160101" }, new object[] { device._tblName, device._tblRows, device._tblCsvSize, device._tblColumns, device._tblDay });
             File.Delete(file);
             Assert.Null(Common.LoadConfig(file));
+
+            // Counts stored by one instance (or program) are read by a new one.
+            string ecoPath = "C:\\" + Guid.NewGuid().ToString("N") + "\\";
+            DataTable rows = new DataTable();
+            foreach (string column in new[] { "TableName", "Rows", "Columns", "FailedRows", "Date" })
+            {
+                rows.Columns.Add(column);
+            }
+            rows.Rows.Add("DEVICE", 2, 34, 0, "20160101");
+            new DbMigrate.gardeRoStatus().UpdateCalculated(ecoPath, rows);
+            Assert.Equal(2, new DbMigrate.gardeRoStatus().GetTotalRows(ecoPath));
+            Assert.Equal(2, new DbMigrate.gardeRoStatus().GetLastFinished(ecoPath, new List<string>() { "20160101" }));
+            File.Delete(AppDomain.CurrentDomain.BaseDirectory + "gardero_info.xml");
         }
 
         [Fact]

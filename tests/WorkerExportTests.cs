@@ -22,6 +22,8 @@ namespace Tests
         public void SysdbExportOverStandardInputMapsIDs()
         {
             string source = Sample.Build(), export = Sample.NewFolder() + "/";
+            // Parameters without an SNMP version, with the trap's authentication and privacy.
+            Sample.Sql(source + "/sysdb.mdb", "DELETE FROM sys_para WHERE para_name = 'SNMP_VER'; INSERT INTO sys_para VALUES ('TAUTHEN', 'MD5'), ('TPRIVACY', 'AES');");
             string book;
             using (Sample.CodeBook(source, out book))
             {
@@ -37,6 +39,10 @@ namespace Tests
                 Assert.Contains("\r\n2,\"PDU B\",", Csv(export, "sysdb/DEVICE.csv"));
                 Assert.Contains("65538,", Csv(export, "sysdb/BANK.csv"));
                 Assert.Contains("2,\"00-10-74-00-00-02\"", Csv(export, "sysdb/IDMAC.csv"));
+                string parameters = Csv(export, "sysdb/SYSTEMPARAMETER.csv");
+                Assert.Contains("\"EventSNMPAuthProt\",\"1\"", parameters);
+                Assert.Contains("\"EventSNMPPrivProt\",\"2\"", parameters);
+                Assert.DoesNotContain("snmpagtversion", parameters);
                 // The result table reaches this process through its RESULT_SHM block.
                 DataRow device = run.Result.Select("TableName = 'DEVICE'").Single();
                 Assert.Equal(2, device["Rows"]);
@@ -64,6 +70,8 @@ namespace Tests
 
             Dictionary<string, string> status = Common.LoadTreeConfig(export + ".migrate/log_status.xml")[Ymd2];
             Assert.Equal("6", status["LOG_LAST_ID"]);
+            // The second day's file holds its own two records.
+            Assert.Equal("2", status["LOG_LAST_COUNT"]);
             Sample.Sql(source + "/logdb.mdb", "INSERT INTO logrecords VALUES (7, '" + Sample.Day2.ToString("yyyy-MM-dd") + " 23:59:59', '103', 'later')");
             Directory.Delete(export + "datadb", true);
             foreach (string key in new[] { "LOG_LAST_FILE", "LOG_LAST_COUNT", "LOG_LAST_ID", "LOG_LAST_TUID" })
@@ -74,6 +82,19 @@ namespace Tests
             Assert.Equal("Success", again.Value("SUCCESS"));
             string resumed = File.ReadAllText(export + "datadb/" + Ymd2 + "/" + status["LOG_LAST_FILE"]);
             Assert.Equal(new[] { (Convert.ToInt64(status["LOG_LAST_TUID"]) + 1) + "~103~^later^~~" }, resumed.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries));
+        }
+
+        [Fact]
+        public void LogdbDayAfterAFullBlockGetsItsOwnFile()
+        {
+            string source = Sample.Build(), export = Sample.NewFolder() + "/";
+            // The first day's last record fills the 4 MB write block, which is written at once.
+            Sample.Sql(source + "/logdb.mdb", "UPDATE logrecords SET logpara = hex(zeroblob(2100000)) WHERE id = 3");
+            Dictionary<string, object> task = WorkerRun.Task("CONVERT_LOGDB", source, export, "");
+            task["DATA_DATE:"] = DateTime.Today.ToString("yyyyMMdd");
+            Assert.Equal("Success", WorkerRun.RunWithBlock(task).Value("SUCCESS"));
+            Assert.Equal(3, File.ReadAllText(Directory.GetFiles(export + "datadb/" + Ymd1, "LOG*.log").Single()).Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries).Length);
+            Assert.Equal(2, File.ReadAllText(Directory.GetFiles(export + "datadb/" + Ymd2, "LOG*.log").Single()).Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries).Length);
         }
 
         [Theory]
@@ -105,9 +126,21 @@ namespace Tests
                 Assert.EndsWith(",\"" + Sample.Day1.ToString("yyyy-MM-dd") + " 00:00:00\"\r\n", Csv(export, day + "DATA_STAMPS_" + Ymd1 + ".csv"));
                 Assert.Equal(2, Csv(export, day + "RCI_HOUR_" + Ymd1 + ".csv").Split('\n').Length - 1);
                 Assert.Contains(",\"13\"\r\n", Csv(export, day + "RCI_HOUR_" + Ymd1 + ".csv"));
+                // RCI values are scaled, then made whole: 0.95 and 0.9 give 9500 and 9000.
+                Assert.StartsWith("-2546,9500,9000,", Csv(export, day + "RCI_HOUR_" + Ymd1 + ".csv"));
+                Assert.StartsWith("-2546,9600,9100", Csv(export, day + "RCI_DAY_" + Ymd1 + ".csv"));
                 Assert.True(File.Exists(export + day + "RCI_DAY_" + Ymd1 + ".csv"));
                 Assert.Equal(17, run.Result.Rows.Count);
             }
+        }
+
+        [Fact]
+        public void RowCountTakesTablesOfAnyName()
+        {
+            string mdb = Sample.Build() + "/datadb/ndatadb_" + Ymd1 + ".mdb";
+            long before = DbUtil.AccessAPI.GetTotalRowCount(Sample.Connect(mdb), Ymd1);
+            Sample.Sql(mdb, "CREATE TABLE [my table] (ID INTEGER); INSERT INTO [my table] VALUES (1), (2);");
+            Assert.Equal(before + 2, DbUtil.AccessAPI.GetTotalRowCount(Sample.Connect(mdb), Ymd1));
         }
 
         [Fact]

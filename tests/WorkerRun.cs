@@ -20,6 +20,7 @@ namespace Tests
         public List<string> Lines = new List<string>();
         /// <summary>The table named by RESULT_SHM, read before the worker is told SafeToExit.</summary>
         public DataTable Result;
+        public bool Exited;
 
         /// <summary>
         /// Starts the worker with the given argument and standard-input lines, reads until
@@ -27,13 +28,8 @@ namespace Tests
         /// </summary>
         public static WorkerRun Run(string argument, params string[] inputLines)
         {
-            ProcessStartInfo psi = new ProcessStartInfo(Path.Combine(Folder, "MigrateTask.exe"), argument);
-            psi.UseShellExecute = false;
-            psi.RedirectStandardInput = true;
-            psi.RedirectStandardOutput = true;
-            psi.StandardOutputEncoding = Encoding.UTF8;
             WorkerRun run = new WorkerRun();
-            using (Process p = Process.Start(psi))
+            using (Process p = Begin(argument))
             {
                 StreamWriter input = new StreamWriter(p.StandardInput.BaseStream, new UTF8Encoding(false));
                 foreach (string line in inputLines)
@@ -60,6 +56,40 @@ namespace Tests
                 {
                     p.Kill();
                 }
+            }
+            return run;
+        }
+
+        private static Process Begin(string argument)
+        {
+            ProcessStartInfo psi = new ProcessStartInfo(Path.Combine(Folder, "MigrateTask.exe"), argument);
+            psi.UseShellExecute = false;
+            psi.RedirectStandardInput = true;
+            psi.RedirectStandardOutput = true;
+            psi.StandardOutputEncoding = Encoding.UTF8;
+            return Process.Start(psi);
+        }
+
+        /// <summary>
+        /// Starts the worker with an empty argument, writes these lines and closes its input, as a
+        /// parent that has gone leaves it. Exited tells whether the worker ended within 20 s.
+        /// </summary>
+        public static WorkerRun RunAndCloseInput(params string[] inputLines)
+        {
+            WorkerRun run = new WorkerRun();
+            using (Process p = Begin("\"\""))
+            {
+                foreach (string line in inputLines)
+                {
+                    p.StandardInput.WriteLine(line);
+                }
+                p.StandardInput.Close();
+                run.Exited = p.WaitForExit(20000);
+                if (!run.Exited)
+                {
+                    p.Kill();
+                }
+                run.Lines.AddRange(p.StandardOutput.ReadToEnd().Split('\n'));
             }
             return run;
         }
