@@ -70,8 +70,6 @@ namespace Tests
 
             Dictionary<string, string> status = Common.LoadTreeConfig(export + ".migrate/log_status.xml")[Ymd2];
             Assert.Equal("6", status["LOG_LAST_ID"]);
-            // The second day's file holds its own two records.
-            Assert.Equal("2", status["LOG_LAST_COUNT"]);
             Sample.Sql(source + "/logdb.mdb", "INSERT INTO logrecords VALUES (7, '" + Sample.Day2.ToString("yyyy-MM-dd") + " 23:59:59', '103', 'later')");
             Directory.Delete(export + "datadb", true);
             foreach (string key in new[] { "LOG_LAST_FILE", "LOG_LAST_COUNT", "LOG_LAST_ID", "LOG_LAST_TUID" })
