@@ -51,10 +51,8 @@ namespace DbMigrate
 
                 // Its own lock on the same object does not deadlock, because a thread may re-enter
                 // a lock it holds.
+                // It reloads the file, so _pathBinding below is the saved state.
                 Dictionary<string, List<CsvInfo>> allTables = GetCalculatedByDate(ecoPath);
-
-                _pathBinding = (Dictionary<string, gardeRoInfo>)Common.LoadConfigObject(_bindFile);
-                if (_pathBinding == null) _pathBinding = new Dictionary<string, gardeRoInfo>();
 
                 if (!_pathBinding.ContainsKey(destPath)) return 0;
                 foreach (string finDate in allTables.Keys)
@@ -80,10 +78,8 @@ namespace DbMigrate
                 long totalRows = 0;
                 string destPath = reFormatPath(ecoPath);
 
+                // It reloads the file, so _pathBinding below is the saved state.
                 Dictionary<string, List<CsvInfo>> allTables = GetCalculatedByDate(ecoPath);
-
-                _pathBinding = (Dictionary<string, gardeRoInfo>)Common.LoadConfigObject(_bindFile);
-                if (_pathBinding == null) _pathBinding = new Dictionary<string, gardeRoInfo>();
 
                 if (!_pathBinding.ContainsKey(destPath)) return 0;
                 foreach (string finDate in finDates)

@@ -548,7 +548,7 @@ namespace ProcessUtil
                             lock (_lockManager)
                             {
                                 if ((tbl != null) && (_ResultTables != null))
-                                    _ResultTables[identity] = process.getResultTable();
+                                    _ResultTables[identity] = tbl;
                             }
                             // Counted once its status and result are stored, so IsAllDone never
                             // holds before they can be read.
