@@ -149,13 +149,13 @@ namespace DbUtil
 				string tblName = Convert.ToString(result.Rows[Index]["TableName"]).Trim().ToUpper();
 				long rows = Convert.ToInt64(result.Rows[Index]["Rows"]);
 
-				int tblSeperator = tblName.LastIndexOf("_");
-				if (tblSeperator >= 0 && tblSeperator < tblName.Length - 1)
+				int tblSeparator = tblName.LastIndexOf("_");
+				if (tblSeparator >= 0 && tblSeparator < tblName.Length - 1)
 				{
-					string tblSuffix = tblName.Substring(tblSeperator + 1);
+					string tblSuffix = tblName.Substring(tblSeparator + 1);
 					if (Common.IsInteger(tblSuffix))
 					{
-						tblName = tblName.Substring(0, tblSeperator + 1);
+						tblName = tblName.Substring(0, tblSeparator + 1);
 					}
 				}
 				if(tblName.StartsWith("LOGRECORDS")){
@@ -174,13 +174,13 @@ namespace DbUtil
 			double csvSize = 0;
 
 			string tblPureName = tblName;
-			int tblSeperator = tblPureName.LastIndexOf("_");
-			if (tblSeperator >= 0 && tblSeperator < tblPureName.Length - 1)
+			int tblSeparator = tblPureName.LastIndexOf("_");
+			if (tblSeparator >= 0 && tblSeparator < tblPureName.Length - 1)
 			{
-				string tblSuffix = tblPureName.Substring(tblSeperator + 1);
+				string tblSuffix = tblPureName.Substring(tblSeparator + 1);
 				if (Common.IsInteger(tblSuffix))
 				{
-					tblPureName = tblPureName.Substring(0, tblSeperator + 1);
+					tblPureName = tblPureName.Substring(0, tblSeparator + 1);
 				}
 			}
 			
@@ -304,7 +304,7 @@ namespace DbUtil
 								}
 								catch (Exception ex)
 								{
-									MessageCenter.WriteLog("GetTableListByPrefix: " + ex.Message, 1);
+									MessageCenter.WriteLog("GetTableListByPrefix: " + ex.Message, MessageCenter.LOGLEVEL_ERROR);
 								}
 							}
 						}
@@ -312,7 +312,7 @@ namespace DbUtil
 					}
 					catch (Exception ex)
 					{
-						MessageCenter.WriteLog("GetTableListByPrefix: " + ex.Message, 1);
+						MessageCenter.WriteLog("GetTableListByPrefix: " + ex.Message, MessageCenter.LOGLEVEL_ERROR);
 					}
 
 					return tblList;
@@ -371,7 +371,7 @@ namespace DbUtil
 									}
 									catch (Exception ex)
 									{
-										MessageCenter.WriteLog("GetTableListByPrefix: " + ex.Message, 1);
+										MessageCenter.WriteLog("GetTableListByPrefix: " + ex.Message, MessageCenter.LOGLEVEL_ERROR);
 									}
 								}
 							}
@@ -380,7 +380,7 @@ namespace DbUtil
 				}
 				catch (Exception ex)
 				{
-					MessageCenter.WriteLog("GetTableListByPrefix: " + ex.Message, 1);
+					MessageCenter.WriteLog("GetTableListByPrefix: " + ex.Message, MessageCenter.LOGLEVEL_ERROR);
 				}
 
 				return tblList;
@@ -458,7 +458,7 @@ namespace DbUtil
 			}
 			catch (Exception ex)
 			{
-				MessageCenter.WriteLog("GetLogAllDates: " + ex.Message, 1);
+				MessageCenter.WriteLog("GetLogAllDates: " + ex.Message, MessageCenter.LOGLEVEL_ERROR);
 			}
 			finally
 			{
@@ -588,7 +588,7 @@ namespace DbUtil
 			}
 			catch (Exception ex)
 			{
-				MessageCenter.WriteLog("GetTableNameList: " + ex.Message, 1);
+				MessageCenter.WriteLog("GetTableNameList: " + ex.Message, MessageCenter.LOGLEVEL_ERROR);
 				return tableList;
 			}
 		}
@@ -622,7 +622,7 @@ namespace DbUtil
 			}
 			catch (Exception ex)
 			{
-				MessageCenter.WriteLog("GetNewID: " + ex.Message, 1);
+				MessageCenter.WriteLog("GetNewID: " + ex.Message, MessageCenter.LOGLEVEL_ERROR);
 				return -1;
 			}
 		}
@@ -650,7 +650,7 @@ namespace DbUtil
 			}
 			catch (Exception ex)
 			{
-				MessageCenter.WriteLog(String.Format("      SaveCodeBook[{0}] #### {1}", codebookName, ex.Message), 1);
+				MessageCenter.WriteLog(String.Format("      SaveCodeBook[{0}] #### {1}", codebookName, ex.Message), MessageCenter.LOGLEVEL_ERROR);
 			}
 		}
 		public static void SaveCodeBook(OrderedDictionary map, string codebookName)
@@ -695,7 +695,7 @@ namespace DbUtil
 			}
 			catch (Exception ex)
 			{
-				MessageCenter.WriteLog(String.Format("      SaveCodeBook[{0}] #### {1}", codebookName, ex.Message), 1);
+				MessageCenter.WriteLog(String.Format("      SaveCodeBook[{0}] #### {1}", codebookName, ex.Message), MessageCenter.LOGLEVEL_ERROR);
 			}
 		}
 
@@ -778,9 +778,9 @@ namespace DbUtil
 
 			_cvtRackID.Clear();
 			mapBuffer.Clear();
-			OrderedDictionary orignRackIDMap = AccessAPI.GetIDMap("SELECT id, rack_nm FROM device_addr_info ORDER BY id ASC", sysConnecting);
+			OrderedDictionary origRackIDMap = AccessAPI.GetIDMap("SELECT id, rack_nm FROM device_addr_info ORDER BY id ASC", sysConnecting);
 			long newRackID = -7595;
-			foreach (DictionaryEntry val in orignRackIDMap)
+			foreach (DictionaryEntry val in origRackIDMap)
 			{
 				_cvtRackID.Add(val.Key, newRackID);
 				newRackID++;
@@ -900,8 +900,8 @@ namespace DbUtil
 			//door sensor id:  
 			_cvtDSensorID.Clear();
 			mapBuffer.Clear();
-			OrderedDictionary orignSensorIDMap = AccessAPI.GetIDMap("SELECT id, (dsnum*65536)+device_id FROM door_sensor_info ORDER BY id ASC", sysConnecting);
-			foreach (DictionaryEntry val in orignSensorIDMap)
+			OrderedDictionary origDSensorIDMap = AccessAPI.GetIDMap("SELECT id, (dsnum*65536)+device_id FROM door_sensor_info ORDER BY id ASC", sysConnecting);
+			foreach (DictionaryEntry val in origDSensorIDMap)
 			{
 				//split into device_id and dsnum
 				Int64 dev = Convert.ToInt32(val.Value) & 65535;
@@ -943,7 +943,7 @@ namespace DbUtil
 			if (allParams.ContainsKey("_cvtRackID"))
 			{
 				_cvtRackID = (OrderedDictionary)allParams["_cvtRackID"];
-				MessageCenter.WriteLog("      _cvtRackID: " + _cvtRackID.Count, 3);
+				MessageCenter.WriteLog("      _cvtRackID: " + _cvtRackID.Count, MessageCenter.LOGLEVEL_DEBUG);
 			}
 			else
 			{
@@ -953,7 +953,7 @@ namespace DbUtil
 			if (allParams.ContainsKey("_cvtDevID"))
 			{
 				_cvtDevID = (OrderedDictionary)allParams["_cvtDevID"];
-				MessageCenter.WriteLog("      _cvtDevID: " + _cvtDevID.Count, 3);
+				MessageCenter.WriteLog("      _cvtDevID: " + _cvtDevID.Count, MessageCenter.LOGLEVEL_DEBUG);
 			}
 			else
 			{
@@ -963,7 +963,7 @@ namespace DbUtil
 			if (allParams.ContainsKey("_newDev2NewRack"))
 			{
 				_newDev2NewRack = (OrderedDictionary)allParams["_newDev2NewRack"];
-				MessageCenter.WriteLog("      _newDev2NewRack: " + _newDev2NewRack.Count, 3);
+				MessageCenter.WriteLog("      _newDev2NewRack: " + _newDev2NewRack.Count, MessageCenter.LOGLEVEL_DEBUG);
 			}
 			else
 			{
@@ -973,7 +973,7 @@ namespace DbUtil
 			if (allParams.ContainsKey("_cvtBankID"))
 			{
 				_cvtBankID = (OrderedDictionary)allParams["_cvtBankID"];
-				MessageCenter.WriteLog("      _cvtBankID: " + _cvtBankID.Count, 3);
+				MessageCenter.WriteLog("      _cvtBankID: " + _cvtBankID.Count, MessageCenter.LOGLEVEL_DEBUG);
 			}
 			else
 			{
@@ -983,7 +983,7 @@ namespace DbUtil
 			if (allParams.ContainsKey("_cvtPortID"))
 			{
 				_cvtPortID = (OrderedDictionary)allParams["_cvtPortID"];
-				MessageCenter.WriteLog("      _cvtPortID: " + _cvtPortID.Count, 3);
+				MessageCenter.WriteLog("      _cvtPortID: " + _cvtPortID.Count, MessageCenter.LOGLEVEL_DEBUG);
 			}
 			else
 			{
@@ -993,7 +993,7 @@ namespace DbUtil
 			if (allParams.ContainsKey("_cvtSensorID"))
 			{
 				_cvtSensorID = (OrderedDictionary)allParams["_cvtSensorID"];
-				MessageCenter.WriteLog("      _cvtSensorID: " + _cvtSensorID.Count, 3);
+				MessageCenter.WriteLog("      _cvtSensorID: " + _cvtSensorID.Count, MessageCenter.LOGLEVEL_DEBUG);
 			}
 			else
 			{
@@ -1003,7 +1003,7 @@ namespace DbUtil
 			if (allParams.ContainsKey("_cvtLineID"))
 			{
 				_cvtLineID = (OrderedDictionary)allParams["_cvtLineID"];
-				MessageCenter.WriteLog("      _cvtLineID: " + _cvtLineID.Count, 3);
+				MessageCenter.WriteLog("      _cvtLineID: " + _cvtLineID.Count, MessageCenter.LOGLEVEL_DEBUG);
 			}
 			else
 			{
@@ -1013,7 +1013,7 @@ namespace DbUtil
 			if (allParams.ContainsKey("_cvtDSensorID"))
 			{
 				_cvtDSensorID = (OrderedDictionary)allParams["_cvtDSensorID"];
-				MessageCenter.WriteLog("      _cvtDSensorID: " + _cvtDSensorID.Count, 3);
+				MessageCenter.WriteLog("      _cvtDSensorID: " + _cvtDSensorID.Count, MessageCenter.LOGLEVEL_DEBUG);
 			}
 			else
 			{
@@ -1023,7 +1023,7 @@ namespace DbUtil
 			if (allParams.ContainsKey("_newDev2MAC"))
 			{
 				_newDev2MAC = (OrderedDictionary)allParams["_newDev2MAC"];
-				MessageCenter.WriteLog("      _newDev2MAC: " + _newDev2MAC.Count, 3);
+				MessageCenter.WriteLog("      _newDev2MAC: " + _newDev2MAC.Count, MessageCenter.LOGLEVEL_DEBUG);
 			}
 			else
 			{
@@ -1117,7 +1117,7 @@ namespace DbUtil
 			}
 			catch (Exception ex)
 			{
-				MessageCenter.WriteLog(String.Format("      DecryptHeader[{0}] #### {1}", bakPath, ex.Message), 1);
+				MessageCenter.WriteLog(String.Format("      DecryptHeader[{0}] #### {1}", bakPath, ex.Message), MessageCenter.LOGLEVEL_ERROR);
 			}
 			return null;
 		}
@@ -1178,7 +1178,7 @@ namespace DbUtil
 			}
 			catch (Exception ex)
 			{
-				MessageCenter.WriteLog("      EncryptHeader: " + ex.Message, 1);
+				MessageCenter.WriteLog("      EncryptHeader: " + ex.Message, MessageCenter.LOGLEVEL_ERROR);
 			}
 			return null;
 		}
@@ -1196,7 +1196,7 @@ namespace DbUtil
 
 				HashAlgorithm hashAlg = new MD5CryptoServiceProvider();
 				hashAlg.ComputeHash(bak_headerInfo);
-				RC4 rc4Alg = new RC4((byte[])hashAlg.Hash);
+				RC4 rc4Alg = new RC4(hashAlg.Hash);
 
 				// zip the files in mdbFolder to cacheFolder
 				string mdbZipFilePath = cacheFolder + String.Format("{0}.zip", day).ToUpper();
@@ -1277,14 +1277,14 @@ namespace DbUtil
 					}
 					catch (Exception ex)
 					{
-						MessageCenter.WriteLog("      PackFolderWithHeader: " + ex.Message, 1);
+						MessageCenter.WriteLog("      PackFolderWithHeader: " + ex.Message, MessageCenter.LOGLEVEL_ERROR);
 					}
 				}
 				return true;
 			}
 			catch (Exception ex)
 			{
-				MessageCenter.WriteLog("      PackFolderWithHeader: " + ex.Message, 1);
+				MessageCenter.WriteLog("      PackFolderWithHeader: " + ex.Message, MessageCenter.LOGLEVEL_ERROR);
 			}
 			return false;
 		}
@@ -1360,7 +1360,7 @@ namespace DbUtil
 			}
 			catch (Exception ex)
 			{
-				MessageCenter.WriteLog("      BuildDailyBackup: " + ex.Message, 1);
+				MessageCenter.WriteLog("      BuildDailyBackup: " + ex.Message, MessageCenter.LOGLEVEL_ERROR);
 			}
 			return false;
 		}

@@ -53,8 +53,8 @@ namespace EncryptUtil
                 t = (t  + _s[k] + seed[k % seed.Length]) % 256;
 
                 byte tmp = _s[k];
-                _s[k] = _s[(int)t];
-                _s[(int)t] = tmp;
+                _s[k] = _s[t];
+                _s[t] = tmp;
             }
         }
 
@@ -118,7 +118,7 @@ namespace EncryptUtil
             }
             catch (Exception e)
             {
-                MessageCenter.WriteLog("FileCipher: " + e.Message, 1);
+                MessageCenter.WriteLog("FileCipher: " + e.Message, MessageCenter.LOGLEVEL_ERROR);
             }
             return false;
         }

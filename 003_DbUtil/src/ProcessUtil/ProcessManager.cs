@@ -39,7 +39,7 @@ namespace ProcessUtil
         private List<ConcurrentQueue<String>> _WorkerLogQueue = new List<ConcurrentQueue<string>>();
         private List<List<Int64>> _WorkerTiming = new List<List<Int64>>();
         private ConcurrentDictionary<string, ConcurrentQueue<String>> _TaskLogQueue = new ConcurrentDictionary<string, ConcurrentQueue<string>>();
-        private ConcurrentQueue<string> _failedIdenty = null;
+        private ConcurrentQueue<string> _failedIdentity = null;
         private Dictionary<string, long> _lastProgress = null;
         private Dictionary<string, string> _lastInfo = null;
         private Dictionary<string, Int64> _taskStatus = null;
@@ -95,7 +95,7 @@ namespace ProcessUtil
             _semWaitFor = new WaitHandle[2] { _semStopManager.AvailableWaitHandle, _semProcess.AvailableWaitHandle };
 
             _contextQueue = new ConcurrentQueue<ProcessContext>();
-            _failedIdenty = new ConcurrentQueue<string>();
+            _failedIdentity = new ConcurrentQueue<string>();
             _exclusiveContext = null;
 
             _RunningProcess.Clear();
@@ -226,7 +226,7 @@ namespace ProcessUtil
         {
             List<string> ret = new List<string>();
             String s = "";
-            while (_failedIdenty.TryDequeue(out s))
+            while (_failedIdentity.TryDequeue(out s))
             {
                 ret.Add(s);
             }
@@ -407,7 +407,7 @@ namespace ProcessUtil
             return ret;
         }
 
-        public string GetLastInfor(string identity)
+        public string GetLastInfo(string identity)
         {
             lock (_lockManager)
             {
@@ -480,17 +480,17 @@ namespace ProcessUtil
                         // log part
                         lock (_lockManager)
                         {
-                            String constLogs = "";
+                            String nextLog = "";
                             while (true)
                             {
-                                constLogs = process.ReadNextLog(true);
-                                if (constLogs.Length <= 0) // EOF
+                                nextLog = process.ReadNextLog(true);
+                                if (nextLog.Length <= 0) // EOF
                                     break;
                                 if (_WorkerLogQueue != null)
                                 {
                                     if (_WorkerLogQueue[i] != null)
                                     {
-                                        _WorkerLogQueue[i].Enqueue(constLogs);
+                                        _WorkerLogQueue[i].Enqueue(nextLog);
                                         if (_WorkerLogQueue[i].Count > 256)
                                         {
                                             try
@@ -507,7 +507,7 @@ namespace ProcessUtil
                                 {
                                     if (_TaskLogQueue.ContainsKey(identity))
                                     {
-                                        _TaskLogQueue[identity].Enqueue(constLogs);
+                                        _TaskLogQueue[identity].Enqueue(nextLog);
                                         if (_TaskLogQueue[identity].Count > 128)
                                         {
                                             try
@@ -539,7 +539,7 @@ namespace ProcessUtil
                             }
                             else
                             {
-                                _failedIdenty.Enqueue(identity);
+                                _failedIdentity.Enqueue(identity);
                                 Interlocked.Increment(ref manager._Failed);
                                 SetStatusCode(identity, STATUS_RESULT_FAILED);
                             }
@@ -696,7 +696,7 @@ namespace ProcessUtil
                             {
                                 SetStatusCode(_RunningProcess[i]._Identity, STATUS_START_FAILED);
                                 // A task that cannot start is done as failed, or IsAllDone never holds.
-                                _failedIdenty.Enqueue(_RunningProcess[i]._Identity);
+                                _failedIdentity.Enqueue(_RunningProcess[i]._Identity);
                                 Interlocked.Increment(ref manager._Finished);
                                 Interlocked.Increment(ref manager._Failed);
                                 manager._semProcess.Release();

@@ -51,7 +51,7 @@ namespace ProcessUtil
                     {
                         Finished(false, "Canceled");
                     }
-                    MessageCenter.WriteLog(2, "WaitResponse timeout: " + dwTimeout);
+                    MessageCenter.WriteLog(MessageCenter.LOGLEVEL_INFO, "WaitResponse timeout: " + dwTimeout);
                     Environment.Exit(0); // exit the process abnormally !
                 }
                 catch (Exception)
@@ -73,7 +73,7 @@ namespace ProcessUtil
                 {
                     countdown = new Thread(new ParameterizedThreadStart(InputCountDownDog));
                     countdown.IsBackground = true;
-                    countdown.Start((object)timeout);
+                    countdown.Start(timeout);
                 }
 
                 // False is returned only when the input has ended. A timeout ends the process
@@ -85,7 +85,7 @@ namespace ProcessUtil
                     {
                         if (countdown != null)
                         {
-                            MessageCenter.WriteLog(2, "WaitResponse done: " + timeout);
+                            MessageCenter.WriteLog(MessageCenter.LOGLEVEL_INFO, "WaitResponse done: " + timeout);
                             countdown.Abort();
                         }
                     }
@@ -186,7 +186,7 @@ namespace ProcessUtil
                             // 0x10001388: a 5000 ms sleep, then FAILED "Canceled" is sent and the
                             // process exits.
                             uint dwTimeout = timeout + 0x10000000;    // this is the hang-dog for parsing
-                            countdown.Start((object)dwTimeout);
+                            countdown.Start(dwTimeout);
                         }
 
                         try
@@ -222,7 +222,7 @@ namespace ProcessUtil
                         }
                         catch (Exception ex)
                         {
-                            MessageCenter.WriteLog(1, ex.Message + ex.StackTrace);
+                            MessageCenter.WriteLog(MessageCenter.LOGLEVEL_ERROR, ex.Message + ex.StackTrace);
                             SendError(ex.Message + ex.StackTrace);
                         }
                     }
@@ -230,7 +230,7 @@ namespace ProcessUtil
             }
             catch (Exception ex)
             {
-                MessageCenter.WriteLog(1, ex.Message + ex.StackTrace);
+                MessageCenter.WriteLog(MessageCenter.LOGLEVEL_ERROR, ex.Message + ex.StackTrace);
             }
             // Reached when there is no input stream, the input has ended, or an error escapes the loop.
             return false;
@@ -260,7 +260,7 @@ namespace ProcessUtil
             {
                 try
 			    {
-				    string log = string.Format(format, (string[])list);
+				    string log = string.Format(format, list);
 				    DateTime dt = DateTime.Now;
 				    string tag = dt.ToString("MM-dd HH:mm:ss.fff ");
                     _logQueue.Add( tag + log );

@@ -222,7 +222,7 @@ namespace Worker
                             if (bytes != null)
                             {
                                 string xml = Encoding.Unicode.GetString(bytes);
-                                _objPairs = (Dictionary<string, object>)(CustomXmlDeserializer.Deserialize(xml, 8, new TestMeTypeConverter()));
+                                _objPairs = (Dictionary<string, object>)(CustomXmlDeserializer.Deserialize(xml, WriteMode.IncludeAllMembersAndTheirHierarchy, new TestMeTypeConverter()));
                             }
                         }
 
@@ -391,7 +391,7 @@ namespace Worker
                         Guid mmfGuid = System.Guid.NewGuid();
                         string _MMF_NAME_ = string.Format("{0}", mmfGuid).ToUpper();
 
-                        XmlDocument doc = CustomXmlSerializer.Serialize(result, 8, "ChildResult");
+                        XmlDocument doc = CustomXmlSerializer.Serialize(result, WriteMode.IncludeAllMembersAndTheirHierarchy, "ChildResult");
                         string xml = doc.OuterXml;
                         byte[] txtBytes = Encoding.Unicode.GetBytes(xml);
 
@@ -511,7 +511,7 @@ namespace Worker
         /// </summary>
         private DataTable ToDo(ProcessWorker worker, Dictionary<string, object> param)
         {
-            bool sucesss = false;
+            bool success = false;
 
             DataTable dtRst = new DataTable();
 
@@ -670,7 +670,7 @@ namespace Worker
                                     if (bytes != null)
                                     {
                                         string xml = Encoding.Unicode.GetString(bytes);
-                                        dictIDFlatTree = (Dictionary<string, object>)(CustomXmlDeserializer.Deserialize(xml, 8, new TestMeTypeConverter()));
+                                        dictIDFlatTree = (Dictionary<string, object>)(CustomXmlDeserializer.Deserialize(xml, WriteMode.IncludeAllMembersAndTheirHierarchy, new TestMeTypeConverter()));
                                         
                                         DbAPI.SetAllIDDirectory(dictIDFlatTree);
                                     }
@@ -794,16 +794,16 @@ namespace Worker
                     }
                 }
 
-                sucesss = (dtRst != null);
+                success = (dtRst != null);
             }
             catch (Exception ex)
             {
                 worker.SendLog("      ToDo #### " + ex.Message);
 
-                sucesss = false;
+                success = false;
             }
 
-            if (sucesss)
+            if (success)
             {
                 return dtRst;
             }
@@ -2702,7 +2702,7 @@ namespace Worker
                                         ctx._LINE_FEED,
 
                                         valUserID,
-                                        (Int64)valGroupID
+                                        valGroupID
                                     )
                                 );
 
