@@ -135,7 +135,7 @@ public partial class DbMigrate : Form
     List<string> _logDates = new List<String>();
     /// <summary>
     /// _convertDates: bit 1 means the day has a data DB, bit 2 that it has log entries.
-    /// ResscanDataHistory builds it, and it serves as the list of days that exist.
+    /// RescanDataHistory builds it, and it serves as the list of days that exist.
     /// </summary>
     Dictionary<string, int> _convertDates = new Dictionary<string, int>();
                         
@@ -231,10 +231,10 @@ public partial class DbMigrate : Form
 	private double _estiFinalSize;
 
 	/// <summary>
-	/// Progress is sampled every _simplePeriod seconds, and the last _speedSamplePoints samples are
+	/// Progress is sampled every _samplePeriod seconds, and the last _speedSamplePoints samples are
 	/// kept: 11 samples give 10 differences, covering 100 seconds.
 	/// </summary>
-	long _simplePeriod = 10;
+	long _samplePeriod = 10;
 	long _speedSamplePoints = 11;
 	List<long> _countInLastSeconds = new List<long>();
 
@@ -382,9 +382,9 @@ public partial class DbMigrate : Form
 	/// Waiting4CalculatingDone. Days found in the calculated cache are not queried again; the
 	/// others are queried and their results cached.
 	/// </summary>
-	private void ThreadSpaceCaculating(object sender, DoWorkEventArgs e)
+	private void ThreadSpaceCalculating(object sender, DoWorkEventArgs e)
 	{
-		MessageCenter.WriteLog(3, "Scanning thread begin");
+		MessageCenter.WriteLog(MessageCenter.LOGLEVEL_DEBUG, "Scanning thread begin");
 
 		Dictionary<string, List<CsvInfo>> tblListByDate = _gardeRoStatus.GetCalculatedByDate(_workSource);
 		_estiFinalSize = 0.0;
@@ -538,7 +538,7 @@ public partial class DbMigrate : Form
         {
             allRows += Convert.ToInt32(dtAll.Rows[i]["Rows"]);
         }
-		MessageCenter.WriteLog(3, "Scanning thread end");
+		MessageCenter.WriteLog(MessageCenter.LOGLEVEL_DEBUG, "Scanning thread end");
 	}
 
     /// <summary>
@@ -788,7 +788,7 @@ public partial class DbMigrate : Form
                                 string filename = String.Format("{0}{1}dailybackup.bak", _exportTo, allDays[i]);
                                 if (File.Exists(filename))
                                 {
-                                    MessageCenter.WriteLog(3, "Delete backup because of gap: " + filename);
+                                    MessageCenter.WriteLog(MessageCenter.LOGLEVEL_DEBUG, "Delete backup because of gap: " + filename);
                                     File.Delete(filename);
                                 }
                             }
@@ -930,7 +930,7 @@ public partial class DbMigrate : Form
         {
             numberOfProcessors += Convert.ToInt32(managementObject["NumberOfProcessors"]);
         }
-        MessageCenter.WriteLog(3, String.Format("Number Of Physical Processors: {0} ", numberOfProcessors));
+        MessageCenter.WriteLog(MessageCenter.LOGLEVEL_DEBUG, String.Format("Number Of Physical Processors: {0} ", numberOfProcessors));
 
         int numberOfCores = 0;
         ManagementObjectSearcher mos1 = new ManagementObjectSearcher("Select * from Win32_Processor");
@@ -938,7 +938,7 @@ public partial class DbMigrate : Form
         {
             numberOfCores += Convert.ToInt32(managementObject["NumberOfCores"]);
         }
-        MessageCenter.WriteLog(3, String.Format("Number Of Cores: {0}", numberOfCores));
+        MessageCenter.WriteLog(MessageCenter.LOGLEVEL_DEBUG, String.Format("Number Of Cores: {0}", numberOfCores));
 
         this.textBoxCPUCore.Text = numberOfCores.ToString();
 
@@ -947,8 +947,8 @@ public partial class DbMigrate : Form
         {
             numberOfLogicalProcessors += Convert.ToInt32(managementObject["NumberOfLogicalProcessors"]);
         }
-        MessageCenter.WriteLog(3, String.Format("Number Of Logical Processors: {0}", numberOfLogicalProcessors));
-        MessageCenter.WriteLog(3, String.Format("Number Of Logical Processors: {0}", Environment.ProcessorCount));
+        MessageCenter.WriteLog(MessageCenter.LOGLEVEL_DEBUG, String.Format("Number Of Logical Processors: {0}", numberOfLogicalProcessors));
+        MessageCenter.WriteLog(MessageCenter.LOGLEVEL_DEBUG, String.Format("Number Of Logical Processors: {0}", Environment.ProcessorCount));
 
         // The default worker count is half the cores, at least 1: 8 cores give 4, and 3 cores give
         // 1.
@@ -1089,7 +1089,7 @@ public partial class DbMigrate : Form
             {
                 if (!dir.Equals(DateTime.Now.ToString("yyyyMMdd")) && !allbak.ContainsKey(dir))
                 {
-                    MessageCenter.WriteLog(3, String.Format("Failed to create backup: {0}", dir));
+                    MessageCenter.WriteLog(MessageCenter.LOGLEVEL_DEBUG, String.Format("Failed to create backup: {0}", dir));
                 }
             }
         }
@@ -1237,7 +1237,7 @@ public partial class DbMigrate : Form
             if (!now.ToString("yyyyMMdd").Equals(lastTimer.ToString("yyyyMMdd")))
             {
                 _newDayProcess = true;
-                MessageCenter.WriteLog(3, String.Format("It's a new day: {0}", DateTime.Now.ToString("yyyyMMdd")));
+                MessageCenter.WriteLog(MessageCenter.LOGLEVEL_DEBUG, String.Format("It's a new day: {0}", DateTime.Now.ToString("yyyyMMdd")));
             }
         }
         else
@@ -1250,7 +1250,7 @@ public partial class DbMigrate : Form
                 // It may change so we need to rescan
                 this.Recalculating();
 
-                MessageCenter.WriteLog(3, String.Format("Daily processing ..."));
+                MessageCenter.WriteLog(MessageCenter.LOGLEVEL_DEBUG, String.Format("Daily processing ..."));
 
                 // The automatic daily start happens only when idle, with no migration running, in
                 // history mode and after an earlier export (non-empty export status). Null sender
@@ -1261,7 +1261,7 @@ public partial class DbMigrate : Form
                 }
                 else
                 {
-                    MessageCenter.WriteLog(3, String.Format("_running: {0}, _migrateProcess: {1}, _nHistoryEnable: {2}, _nMigrateEnable: {3}, _exportStatus: {4}",
+                    MessageCenter.WriteLog(MessageCenter.LOGLEVEL_DEBUG, String.Format("_running: {0}, _migrateProcess: {1}, _nHistoryEnable: {2}, _nMigrateEnable: {3}, _exportStatus: {4}",
                         _running, _migrateProcess == null, _nHistoryEnable, _nMigrateEnable, (_exportStatus == null ? "null" : _exportStatus.Count.ToString())));
                 }
             }
@@ -1313,7 +1313,7 @@ public partial class DbMigrate : Form
                 {
                     for (int cnt = 0; cnt < _dtFinalResult.Rows.Count; cnt++)
                     {
-                        MessageCenter.WriteLog(3, String.Format("{0}: {1}", _dtFinalResult.Rows[cnt]["TableName"], _dtFinalResult.Rows[cnt]["Rows"]));
+                        MessageCenter.WriteLog(MessageCenter.LOGLEVEL_DEBUG, String.Format("{0}: {1}", _dtFinalResult.Rows[cnt]["TableName"], _dtFinalResult.Rows[cnt]["Rows"]));
                     }
                 }
 
@@ -1323,7 +1323,7 @@ public partial class DbMigrate : Form
                     {
                         foreach (string key in _csvFinishedInfo.Keys)
                         {
-                            MessageCenter.WriteLog(3, String.Format("{0}: csv average size = {1} bytes", key, _csvFinishedInfo[key].GetAverageSize()));
+                            MessageCenter.WriteLog(MessageCenter.LOGLEVEL_DEBUG, String.Format("{0}: csv average size = {1} bytes", key, _csvFinishedInfo[key].GetAverageSize()));
                         }
                     }
                 }
@@ -1356,7 +1356,7 @@ public partial class DbMigrate : Form
         List<string> lines = _migrateProcess.ReadLogs();
         foreach (string line in lines)
         {
-			MessageCenter.WriteLog(3, line);
+			MessageCenter.WriteLog(MessageCenter.LOGLEVEL_DEBUG, line);
 			if (line.Equals(Utility_dup, StringComparison.InvariantCultureIgnoreCase))
 			{
 				_migrateResult = -1;
@@ -1484,7 +1484,7 @@ public partial class DbMigrate : Form
 		{
             PostUserLog(e.Message);
             String dbgBlock = String.Format("\r\n{0}\r\n{1}\r\n{2}\r\n", comboBoxSource.Text, e.Message, e.StackTrace);
-            MessageCenter.WriteLog(3, dbgBlock);
+            MessageCenter.WriteLog(MessageCenter.LOGLEVEL_DEBUG, dbgBlock);
 		}
 	}
 
@@ -1501,7 +1501,7 @@ public partial class DbMigrate : Form
 	{
 		long diff = Environment.TickCount - lastSpeedSeconds;
 
-		if (diff >= _simplePeriod * 1000)
+		if (diff >= _samplePeriod * 1000)
 		{
             lastSpeedSeconds = Environment.TickCount;
 			_countInLastSeconds.Add(_rowProgress);
@@ -1522,7 +1522,7 @@ public partial class DbMigrate : Form
 				for (int cnt = 1; cnt < _speedSamplePoints; cnt++)
 				{
 					samples[cnt - 1] = _countInLastSeconds[cnt] - _countInLastSeconds[cnt - 1];
-					nAvg += (double)samples[cnt - 1];
+					nAvg += samples[cnt - 1];
                     if (samples[cnt - 1] > 0)
                     {
                         nChanges++;
@@ -1536,7 +1536,7 @@ public partial class DbMigrate : Form
                     int i;
                     for (i = 0; i < _speedSamplePoints - 1; i++)
                     {
-                        total += ((double)samples[i] - nAvg) * ((double)samples[i] - nAvg);
+                        total += (samples[i] - nAvg) * (samples[i] - nAvg);
                     }
                     total = total / nChanges;
                     total = Math.Sqrt(total);
@@ -1625,7 +1625,7 @@ public partial class DbMigrate : Form
 			{
                 progress += _ProcessManager.GetProgress(ID);
 
-				if (_ProcessManager.GetStatusCode(ID) > 1)
+				if (_ProcessManager.GetStatusCode(ID) > ProcessManager.STATUS_RUNNING)
 				{
 					DataTable dtResult = _ProcessManager.TakeoutResultTable(ID);
 					if (dtResult != null && dtResult.Rows.Count > 0)
@@ -1729,7 +1729,7 @@ public partial class DbMigrate : Form
 					// total 10,000 and progress 2,500 give 600,000 × 3 = 1,800,000 ms. Elapsed
 					// includes earlier runs through _lastElapsed. The value is shown only after at
 					// least one worker has finished.
-					Double msLeft = (msElapsed * ((double)c / (double)_rowProgress - 1));
+					Double msLeft = (msElapsed * ((double)c / _rowProgress - 1));
                     if (msLeft <= 0.0)
                     {
                         msLeft = 0.0;
@@ -1958,7 +1958,7 @@ public partial class DbMigrate : Form
 				{
                     if (dt.Rows[i].ItemArray[1] == DBNull.Value)
                     {
-                        MessageCenter.WriteLog(3, "DBVERSION not found");
+                        MessageCenter.WriteLog(MessageCenter.LOGLEVEL_DEBUG, "DBVERSION not found");
                         return String.Empty;
                     }
 
@@ -1970,7 +1970,7 @@ public partial class DbMigrate : Form
 		catch (Exception ex)
 		{
             // Version too low
-            MessageCenter.WriteLog(3, "GetDbVersion: failed " + ex.Message);
+            MessageCenter.WriteLog(MessageCenter.LOGLEVEL_DEBUG, "GetDbVersion: failed " + ex.Message);
 		}
 		finally
 		{
@@ -1989,7 +1989,7 @@ public partial class DbMigrate : Form
 			}
 		}
 
-        MessageCenter.WriteLog(3, "No DBVERSION");
+        MessageCenter.WriteLog(MessageCenter.LOGLEVEL_DEBUG, "No DBVERSION");
         return String.Empty;
     }
 	
@@ -2555,7 +2555,7 @@ public partial class DbMigrate : Form
             }
         }
 
-	    ResscanDataHistory();
+	    RescanDataHistory();
 
         // Clear Wait Queue
         string msg;
@@ -2570,7 +2570,7 @@ public partial class DbMigrate : Form
             }
         }
 
-        this.Waiting4CalculatingDone(_dataDates.Count, _waitMsgQueue, new DoWorkEventHandler(ThreadSpaceCaculating));
+        this.Waiting4CalculatingDone(_dataDates.Count, _waitMsgQueue, new DoWorkEventHandler(ThreadSpaceCalculating));
 
         ReloadBackupContext();
         CheckAvailableButtonsWhenIdle();
@@ -2657,7 +2657,7 @@ public partial class DbMigrate : Form
 	/// bits for parts it does not have are set in advance. Today never gets the data bit in
 	/// advance, so it is not counted as done while its data DB is absent.
 	/// </summary>
-	private void ResscanDataHistory()
+	private void RescanDataHistory()
 	{
         lock (_synData)
         {
@@ -3261,7 +3261,7 @@ public partial class DbMigrate : Form
 					return;
 				}
                 PostUserLog(String.Format(getString("msgCanceled")));
-				PublicUtil.MessageCenter.WriteLog(3, "Canceling ...");
+				PublicUtil.MessageCenter.WriteLog(MessageCenter.LOGLEVEL_DEBUG, "Canceling ...");
 			}
 			else
 			{
@@ -3286,12 +3286,12 @@ public partial class DbMigrate : Form
                 // Workers are stopped before the compression threads, so worker callbacks no
                 // longer add pack items after the queue is drained.
                 _ProcessManager.Stop(3000);
-				PublicUtil.MessageCenter.WriteLog(3, "ProcessManager stopprd");
+				PublicUtil.MessageCenter.WriteLog(MessageCenter.LOGLEVEL_DEBUG, "ProcessManager stopprd");
 			}
 
             try
             {
-                PublicUtil.MessageCenter.WriteLog(3, "Stopping compression ...");
+                PublicUtil.MessageCenter.WriteLog(MessageCenter.LOGLEVEL_DEBUG, "Stopping compression ...");
                 // The queue is drained both before and after the threads are aborted, which also
                 // drops items enqueued in between.
                 while (this._dataCompressQueue.Count > 0)
@@ -3327,7 +3327,7 @@ public partial class DbMigrate : Form
                     {
                     }
                 }
-                PublicUtil.MessageCenter.WriteLog(3, "Compression stopped");
+                PublicUtil.MessageCenter.WriteLog(MessageCenter.LOGLEVEL_DEBUG, "Compression stopped");
             }
             catch (Exception)
             {}
@@ -3637,7 +3637,7 @@ public partial class DbMigrate : Form
 			this._ProcessManager._cbOnTaskStarted = new ProcessManager.DelegateOnSchedulerChanged(OnProcessStarted);
 			this._ProcessManager._cbOnTaskFinished = new ProcessManager.DelegateOnSchedulerChanged(OnProcessFinished);
 			this._ProcessManager.Start(0);
-            PublicUtil.MessageCenter.WriteLog(3, String.Format("Concurrent Process Count: {0}", this._ProcessManager._MaxProcess));
+            PublicUtil.MessageCenter.WriteLog(MessageCenter.LOGLEVEL_DEBUG, String.Format("Concurrent Process Count: {0}", this._ProcessManager._MaxProcess));
 
 
             comboBoxSource.Enabled = false;
@@ -3925,7 +3925,7 @@ public partial class DbMigrate : Form
                 }
             }            
 		}
-        PublicUtil.MessageCenter.WriteLog(3, "OnLogConverted: " + dayNoDash);
+        PublicUtil.MessageCenter.WriteLog(MessageCenter.LOGLEVEL_DEBUG, "OnLogConverted: " + dayNoDash);
     }
 
     /// <summary>
@@ -3946,7 +3946,7 @@ public partial class DbMigrate : Form
                 }
             }            
 		}
-        PublicUtil.MessageCenter.WriteLog(3, "OnDataConverted: " + dayNoDash + ", sysdb: " + withSysdb);
+        PublicUtil.MessageCenter.WriteLog(MessageCenter.LOGLEVEL_DEBUG, "OnDataConverted: " + dayNoDash + ", sysdb: " + withSysdb);
     }
 
     /// <summary>
@@ -3996,7 +3996,7 @@ public partial class DbMigrate : Form
                 _dataStatus[dayNoDash] = 3;       // Packed
             }
         }
-        PublicUtil.MessageCenter.WriteLog(3, "OnDayPacked: " + dayNoDash);
+        PublicUtil.MessageCenter.WriteLog(MessageCenter.LOGLEVEL_DEBUG, "OnDayPacked: " + dayNoDash);
     }
 
     /// <summary>
@@ -4021,7 +4021,7 @@ public partial class DbMigrate : Form
 
             PublicUtil.Common.SaveConfig(this._manageFolder + "data_status.xml", this._exportStatus, "DataStatus");            
 		}
-        PublicUtil.MessageCenter.WriteLog(3, "OnPackAllDone: " + lastCompleteDay);
+        PublicUtil.MessageCenter.WriteLog(MessageCenter.LOGLEVEL_DEBUG, "OnPackAllDone: " + lastCompleteDay);
     }
 
     /// <summary>
@@ -4051,7 +4051,7 @@ public partial class DbMigrate : Form
                 && !_dataDates.Contains(yyyyMMdd))
             {
                 packDay = true;
-                MessageCenter.WriteLog(3, "WorkingLogDate: trigger packing @ " + yyyyMMdd);
+                MessageCenter.WriteLog(MessageCenter.LOGLEVEL_DEBUG, "WorkingLogDate: trigger packing @ " + yyyyMMdd);
             }
         }
 
@@ -4071,7 +4071,7 @@ public partial class DbMigrate : Form
             if (_dataStatus.ContainsKey(yyyyMMdd) && !_logDates.Contains(yyyyMMdd))
             {
                 packDay = true;
-                MessageCenter.WriteLog(3, "DatadbDone: trigger packing @ " + yyyyMMdd);
+                MessageCenter.WriteLog(MessageCenter.LOGLEVEL_DEBUG, "DatadbDone: trigger packing @ " + yyyyMMdd);
             }
         }
 
@@ -4090,7 +4090,7 @@ public partial class DbMigrate : Form
             type = "SYS";
             packDay = true;
 			
-            MessageCenter.WriteLog(3, "SysdbDone: trigger packing @ " + yyyyMMdd);
+            MessageCenter.WriteLog(MessageCenter.LOGLEVEL_DEBUG, "SysdbDone: trigger packing @ " + yyyyMMdd);
         }
 
 		lock (_synData)
@@ -4108,7 +4108,7 @@ public partial class DbMigrate : Form
 
 					this._dataCompressQueue.Enqueue(type + dayNoDash);
 
-                    MessageCenter.WriteLog(3, String.Format("Enqueue packing @ type={0}, day={1}, pack={2}, flag={3}", type, dayNoDash, packDay, _dataStatus[yyyyMMdd]));
+                    MessageCenter.WriteLog(MessageCenter.LOGLEVEL_DEBUG, String.Format("Enqueue packing @ type={0}, day={1}, pack={2}, flag={3}", type, dayNoDash, packDay, _dataStatus[yyyyMMdd]));
 				}
 			}
         }
@@ -4116,7 +4116,7 @@ public partial class DbMigrate : Form
         if (channel < tabControlTask.TabPages.Count)
         {
             string sCustomized = String.Format("Customized Info: {0}={1}", key, value);
-            PublicUtil.MessageCenter.WriteLog(3, sCustomized);
+            PublicUtil.MessageCenter.WriteLog(MessageCenter.LOGLEVEL_DEBUG, sCustomized);
         }
     }
 
@@ -4169,12 +4169,12 @@ public partial class DbMigrate : Form
 							writer.Dispose();
 						}
 
-                        MessageCenter.WriteLog(2, "Creating package ..., " + day);
+                        MessageCenter.WriteLog(MessageCenter.LOGLEVEL_INFO, "Creating package ..., " + day);
                         if (!DbUtil.DbAPI.BuildDailyBackup(this._exportTo, this._exportTo + eco_bak, day, type, others))
                         {
                             throw new IOException("The package of " + day + " was not made.");
                         }
-                        MessageCenter.WriteLog(2, "    Package done, " + day);
+                        MessageCenter.WriteLog(MessageCenter.LOGLEVEL_INFO, "    Package done, " + day);
 
                         this.OnThreadDayPacked(day8);
                         _notifyForWorkers[0].Enqueue("Package done: " + day);
@@ -4186,7 +4186,7 @@ public partial class DbMigrate : Form
                     {
                         this.OnThreadPackAllDone(this._convertHistoryEnd.ToString("yyyyMMdd"));
                         _notifyForWorkers[0].Enqueue("All packages done: " + this._convertHistoryEnd.ToString("yyyyMMdd"));
-                        MessageCenter.WriteLog(2, "    All packages done, " + this._convertHistoryEnd.ToString("yyyyMMdd"));
+                        MessageCenter.WriteLog(MessageCenter.LOGLEVEL_INFO, "    All packages done, " + this._convertHistoryEnd.ToString("yyyyMMdd"));
 						break;
 					}
 
@@ -4197,7 +4197,7 @@ public partial class DbMigrate : Form
 			catch (Exception ex)
 			{
                 // The day is not recorded as packed, so the next run exports it again.
-                MessageCenter.WriteLog(2, "    Package failed: " + ex.Message);
+                MessageCenter.WriteLog(MessageCenter.LOGLEVEL_INFO, "    Package failed: " + ex.Message);
                 if (newly != null && !(ex is ThreadAbortException))
                 {
                     PostUserLog(String.Format(getString("msgFailedDay"), PublicUtil.Common.GetDateString(newly.Substring(3).Replace("-", ""), true)));
@@ -4206,11 +4206,11 @@ public partial class DbMigrate : Form
 		}
 
         _notifyForWorkers[0].Enqueue("All packages done, " + PublicUtil.Common.Size2ShortFormat(PublicUtil.Common.DirSize(_exportTo), true));
-        MessageCenter.WriteLog(2, "All packages done, " + PublicUtil.Common.Size2ShortFormat(PublicUtil.Common.DirSize(_exportTo), true));
+        MessageCenter.WriteLog(MessageCenter.LOGLEVEL_INFO, "All packages done, " + PublicUtil.Common.Size2ShortFormat(PublicUtil.Common.DirSize(_exportTo), true));
 
         Interlocked.Exchange(ref this._convertAllDone, 2);
 
-		PublicUtil.MessageCenter.WriteLog(3, "Compression thread end");
+		PublicUtil.MessageCenter.WriteLog(MessageCenter.LOGLEVEL_DEBUG, "Compression thread end");
 
         this._threadCompressTask = null;
     }
@@ -4358,7 +4358,7 @@ public partial class DbMigrate : Form
 				string tableName = Convert.ToString(dtAll.Rows[cnt]["TableName"]).Trim().ToUpper();
 				long nRows = Convert.ToInt64(dtAll.Rows[cnt]["Rows"]);
 				long nCsvSize = Convert.ToInt64(dtAll.Rows[cnt]["CsvSize"]);
-				MessageCenter.WriteLog(3, String.Format("{0}: {1}", tableName, nRows));
+				MessageCenter.WriteLog(MessageCenter.LOGLEVEL_DEBUG, String.Format("{0}: {1}", tableName, nRows));
 
 				_rowTotal += nRows;
 			}
@@ -4530,7 +4530,7 @@ public partial class DbMigrate : Form
                 this._threadLog.Enqueue(String.Format("ProcessContext for data: {0}, {1}", ex.Message, day));
             }
         }
-        PublicUtil.MessageCenter.WriteLog(3, "PrepareTask thread end");
+        PublicUtil.MessageCenter.WriteLog(MessageCenter.LOGLEVEL_DEBUG, "PrepareTask thread end");
 
         this._threadPrepareTask = null;
     }
@@ -4621,26 +4621,26 @@ public partial class DbMigrate : Form
 
 				if (windowTicks > 0)
 				{
-					_lastScaleX = (double)(nWidth - 2 * padding) /  (double)windowTicks;
-					int nPell = 0;
+					_lastScaleX = (double)(nWidth - 2 * padding) /  windowTicks;
+					int colorIndex = 0;
 					for (cnt = 0 ; cnt < workload.Count ; cnt++)
 					{
-						nPell = cnt % TableColor.Length;
+						colorIndex = cnt % TableColor.Length;
 
 						double y = (double)(cnt + 1) * nHeight / (workload.Count + 1);
 						for(cnt2 = 0 ; cnt2 < workload[cnt].Count / 2 ; cnt2++)
 						{
-							Pen pen = new Pen(TableColor[nPell], (float)Thickness);
+							Pen pen = new Pen(TableColor[colorIndex], Thickness);
 							
 							double x0 = _lastScaleX * (workload[cnt][cnt2 * 2 + 0] - tick) + padding;
 							double x1 = _lastScaleX * (workload[cnt][cnt2 * 2 + 1] - tick) + padding;
 							g.DrawLine(pen, (int)x0, (int)y, (int)x1, (int)y);
 							pen.Dispose();
 							
-							nPell++;
-							if (nPell >= TableColor.Length)
+							colorIndex++;
+							if (colorIndex >= TableColor.Length)
 							{
-								nPell = 0;
+								colorIndex = 0;
 							}
 						}
 					}
@@ -4739,7 +4739,7 @@ public partial class DbMigrate : Form
             }
             catch (Exception ex)
             {
-                PublicUtil.MessageCenter.WriteLog(1, ex.Message);
+                PublicUtil.MessageCenter.WriteLog(MessageCenter.LOGLEVEL_ERROR, ex.Message);
             }
 
             try
@@ -4751,7 +4751,7 @@ public partial class DbMigrate : Form
             }
             catch (Exception ex)
             {
-                PublicUtil.MessageCenter.WriteLog(1, ex.Message);
+                PublicUtil.MessageCenter.WriteLog(MessageCenter.LOGLEVEL_ERROR, ex.Message);
             }
 
             ClearMemoryStatus();
@@ -4765,7 +4765,7 @@ public partial class DbMigrate : Form
         }
         catch (Exception ex)
         {
-            PublicUtil.MessageCenter.WriteLog(1, ex.Message);
+            PublicUtil.MessageCenter.WriteLog(MessageCenter.LOGLEVEL_ERROR, ex.Message);
         }
     }
 

@@ -74,7 +74,7 @@ namespace DbMigrate
                         SizeF sizeOfString = e.Graphics.MeasureString(this._text, this.Font);
 
                         // Draw the text on top of Progress bar
-                        offScreen.DrawString(this._text, this.Font, textBrush, new PointF(((float)this.Width - sizeOfString.Width) / 2, ((float)this.Height - sizeOfString.Height) / 2));
+                        offScreen.DrawString(this._text, this.Font, textBrush, new PointF((this.Width - sizeOfString.Width) / 2, (this.Height - sizeOfString.Height) / 2));
                     }
                 }
                 

@@ -17,11 +17,11 @@ namespace DbMigrate
         static void Main()
         {
             // run once only, stop and quit when instance already run.
-            bool newone;
+            bool alreadyExists;
             // The semaphore name is global, so every copy of the tool started on the machine sees
             // the same object.
-            _sem = PublicUtil.GlobalLock.CreateSemaphore("ecoMigrateTool{99408ED3-BAC1-4C30-93C3-158552CF8138}", out newone);
-            if (newone == true)
+            _sem = PublicUtil.GlobalLock.CreateSemaphore("ecoMigrateTool{99408ED3-BAC1-4C30-93C3-158552CF8138}", out alreadyExists);
+            if (alreadyExists == true)
             {
                 // close this instance immediately
                 if (_sem != null)
@@ -32,7 +32,7 @@ namespace DbMigrate
                 }
 
                 // bring previous instance to front
-                NativeMethods.PostMessage((IntPtr)0xFFFF, NativeMethods.WM_SHOWME, IntPtr.Zero, IntPtr.Zero);
+                NativeMethods.PostMessage((IntPtr)NativeMethods.HWND_BROADCAST, NativeMethods.WM_SHOWME, IntPtr.Zero, IntPtr.Zero);
 
                 MessageBox.Show("DbMigrate is already running");
 

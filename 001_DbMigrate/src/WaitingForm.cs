@@ -8,7 +8,7 @@ namespace DbMigrate
     {
         int _finishedCount;
         int _totalCount;
-        bool _quiting;
+        bool _quitting;
 
         /// <summary>
         /// Worker threads enqueue messages here; only the timer tick touches the controls.
@@ -51,7 +51,7 @@ namespace DbMigrate
                 }
                 textBoxMsg.Text = msg;
             }
-            if (_quiting)
+            if (_quitting)
             {
                 timerUpdate.Enabled = false;
                 Close();
@@ -62,7 +62,7 @@ namespace DbMigrate
         /// </summary>
         public void CloseWithDelay()
         {
-            _quiting = true;
+            _quitting = true;
         }
     }
 }
