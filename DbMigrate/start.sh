@@ -2,7 +2,7 @@
 # Starts DbMigrate on the sample source installation: builds the program and the installation
 # (stubs/sample) if needed, lists the installation as the source's Monitor service in
 # build/services.list and runs DbMigrate under Mono, on an Xvfb display where none is set.
-#   001_DbMigrate/start.sh [access|mysql] [migrate]
+#   DbMigrate/start.sh [access|mysql] [migrate]
 # SOURCE is the installation folder. With "migrate" a destination is listed too: its service,
 # a folder (DESTINATION) holding the migration utility stand-in, and its version 1.0.095 in the
 # registry value DbMigrate reads.
