@@ -18,20 +18,20 @@ namespace MigrateTask
         /// runs.
         /// </summary>
         static MemoryMappedFile mmf;
-        static MemoryMappedFile mmfCodeook;
+        static MemoryMappedFile mmfCodeBook;
         
         static void Main(String[] args)
         {
             MessageCenter.SetLoggerID("WORKER");
 
-            String[] s = new String[args.Length];
+            String[] workerArgs = new String[args.Length];
             // With arguments they are passed to the worker unchanged; with none, fixed settings
             // and a code book are built and shared through memory-mapped files instead.
-            if (s.Length > 0)
+            if (workerArgs.Length > 0)
             {
                 for (int i = 0; i < args.Length; i++)
                 {
-                    s[i] = args[i];
+                    workerArgs[i] = args[i];
                 }
             }
             else
@@ -39,7 +39,7 @@ namespace MigrateTask
                 Boolean isConvertSystemDB = false;
                 Boolean isConvertLogDB = false;
                 Boolean isExclusive = false;
-                s = new String[1];
+                workerArgs = new String[1];
 
                 Dictionary<String, Object> dicSetting = new Dictionary<String, Object>();
                 String backupDir = @"F:\Program Files (x86)\ATEN\eco Sensors\";
@@ -113,17 +113,17 @@ namespace MigrateTask
                 // CreateMMF fills mmfName through ref, and that name is stored under CODE_BOOK: so
                 // the worker can open the code book; the code book must therefore be created
                 // before the settings map.
-                mmfCodeook = Common.CreateMMF(ref mmfName, msgDic);// ref set name
+                mmfCodeBook = Common.CreateMMF(ref mmfName, msgDic);// ref set name
                 dicSetting["CODE_BOOK:"] = mmfName;
 
                 // The settings map is written last so that it already holds CODE_BOOK:, and its
-                // name lands in s[0], the single argument the worker receives.
-                mmf = Common.CreateMMF(ref s[0], dicSetting);
+                // name lands in workerArgs[0], the single argument the worker receives.
+                mmf = Common.CreateMMF(ref workerArgs[0], dicSetting);
 
             
             }
             _worker = new DbWorker();
-            _worker.Start(s);   
+            _worker.Start(workerArgs);   
         }
 
         /// <summary>
