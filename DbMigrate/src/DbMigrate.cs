@@ -972,18 +972,18 @@ public partial class DbMigrate : Form
 		{
 			// The first task tab's label and list box are recorded as the layout template for
 			// RecreateTab4Tasks; the other designer tabs are removed below.
-			foreach (Control crt in this.tabControlTask.TabPages[0].Controls)
+			foreach (Control control in this.tabControlTask.TabPages[0].Controls)
 			{
-				if (crt.Name.Equals("labelTask1"))
+				if (control.Name.Equals("labelTask1"))
 				{
-					_labelLocation = crt.Bounds.Location;
-					_labelSize = crt.Bounds.Size;
-					_labelText = crt.Text;
+					_labelLocation = control.Bounds.Location;
+					_labelSize = control.Bounds.Size;
+					_labelText = control.Text;
 				}
-				else if (crt.Name.Equals("listBoxTaskLog1"))
+				else if (control.Name.Equals("listBoxTaskLog1"))
 				{
-					_listLocation = crt.Bounds.Location;
-					_listSize = crt.Bounds.Size;
+					_listLocation = control.Bounds.Location;
+					_listSize = control.Bounds.Size;
 				}
 			}
 
@@ -3102,22 +3102,22 @@ public partial class DbMigrate : Form
 
 		for (int cnt = 0; cnt < Convert.ToInt32(this.textBoxWorkers.Text); cnt++)
 		{
-			Label label1 = new Label();
+			Label label = new Label();
             ListBox listBox = new ListBox();
             this._logForWorkers.Add(listBox);
             this._notifyForWorkers.Add(new ConcurrentQueue<String>());
 
             TabPage tabPage = new TabPage();
-			tabPage.Controls.Add(label1);
+			tabPage.Controls.Add(label);
             tabPage.Controls.Add(listBox);
             this.tabControlTask.TabPages.Add(tabPage);
 
 			// labelX
-    		label1.AutoSize = true;
-    		label1.Location = new System.Drawing.Point(this._labelLocation.X, this._labelLocation.Y);
-    		label1.Name = "labelTask" + (cnt + 1);
-    		label1.Size = new System.Drawing.Size(this._labelSize.Width, this._labelSize.Height);
-    		label1.Text = this._labelText;
+    		label.AutoSize = true;
+    		label.Location = new System.Drawing.Point(this._labelLocation.X, this._labelLocation.Y);
+    		label.Name = "labelTask" + (cnt + 1);
+    		label.Size = new System.Drawing.Size(this._labelSize.Width, this._labelSize.Height);
+    		label.Text = this._labelText;
     		// listBoxX
     		listBox.Anchor = ((AnchorStyles.Top | AnchorStyles.Bottom)
                             | AnchorStyles.Left)
