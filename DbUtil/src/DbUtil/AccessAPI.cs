@@ -26,7 +26,7 @@ namespace DbUtil
             OleDbCommand command = null;
             OleDbDataAdapter adapter = null;
             System.Collections.Specialized.OrderedDictionary dictionary = new System.Collections.Specialized.OrderedDictionary();
-            System.Collections.Specialized.OrderedDictionary dictionary2 = null;
+            System.Collections.Specialized.OrderedDictionary result = null;
             try
             {
                 List<string> list = new List<string>();
@@ -82,11 +82,11 @@ namespace DbUtil
                         }
                     }
                 }
-                dictionary2 = dictionary;
+                result = dictionary;
             }
             catch (Exception)
             {
-                dictionary2 = null;
+                result = null;
             }
             finally
             {
@@ -111,7 +111,7 @@ namespace DbUtil
                 {
                 }
             }
-            return dictionary2;
+            return result;
         }
 
         /// <summary>
@@ -222,7 +222,7 @@ namespace DbUtil
         /// </summary>
         public static long GetTotalRowCount(string dataConnecting, string dataDate)
         {
-            long num = 0L;
+            long totalRowCount = 0L;
             OleDbConnection connection = null;
             OleDbCommand command = null;
             DataTable table = new DataTable();
@@ -234,7 +234,7 @@ namespace DbUtil
                 list = DbAPI.GetTableNameList(false, connection, "");
                 for (int i = 0; i < list.Count; i++)
                 {
-                    string str = list[i];
+                    string tableName = list[i];
                     // A table whose count query throws adds nothing, and counting continues with
                     // the next table.
                     try
@@ -243,11 +243,11 @@ namespace DbUtil
                         if (command != null)
                         {
                             command.CommandType = CommandType.Text;
-                            command.CommandText = "SELECT count(*) FROM [" + str + "]";
-                            object obj2 = command.ExecuteScalar();
-                            if ((obj2 != null) && (obj2 != DBNull.Value))
+                            command.CommandText = "SELECT count(*) FROM [" + tableName + "]";
+                            object count = command.ExecuteScalar();
+                            if ((count != null) && (count != DBNull.Value))
                             {
-                                num += Convert.ToInt64(obj2);
+                                totalRowCount += Convert.ToInt64(count);
                             }
                             // Disposed on every pass. The finally disposes the last command
                             // created a second time.
@@ -258,12 +258,12 @@ namespace DbUtil
                     {
                     }
                 }
-                return num;
+                return totalRowCount;
             }
             catch (Exception)
             {
-                num = 0L;
-                return num;
+                totalRowCount = 0L;
+                return totalRowCount;
             }
             finally
             {

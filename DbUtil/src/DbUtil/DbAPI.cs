@@ -638,13 +638,13 @@ namespace DbUtil
 				if (mapBuffer.Length > 0 && Directory.Exists(AppDomain.CurrentDomain.BaseDirectory + "debuglog\\"))
 				{
 					string logPath = AppDomain.CurrentDomain.BaseDirectory + "debuglog\\" + codebookName + ".txt";
-					FileStream fs1 = File.Open(logPath, FileMode.Create, FileAccess.Write, FileShare.Read);
-					var mapReader = new StreamWriter(fs1, Encoding.Unicode);
-					if (mapReader != null)
+					FileStream fs = File.Open(logPath, FileMode.Create, FileAccess.Write, FileShare.Read);
+					var mapWriter = new StreamWriter(fs, Encoding.Unicode);
+					if (mapWriter != null)
 					{
-						mapReader.Write(mapBuffer);
-						mapReader.Close();
-						mapReader.Dispose();
+						mapWriter.Write(mapBuffer);
+						mapWriter.Close();
+						mapWriter.Dispose();
 					}
 				}
 			}
@@ -683,13 +683,13 @@ namespace DbUtil
 				if (mapBuffer.Length > 0 && Directory.Exists(AppDomain.CurrentDomain.BaseDirectory + "debuglog\\"))
 				{
 					string logPath = AppDomain.CurrentDomain.BaseDirectory + "debuglog\\" + codebookName + ".txt";
-					FileStream fs1 = File.Open(logPath, FileMode.Create, FileAccess.Write, FileShare.Read);
-					var mapReader = new StreamWriter(fs1, Encoding.Unicode);
-					if (mapReader != null)
+					FileStream fs = File.Open(logPath, FileMode.Create, FileAccess.Write, FileShare.Read);
+					var mapWriter = new StreamWriter(fs, Encoding.Unicode);
+					if (mapWriter != null)
 					{
-						mapReader.Write(mapBuffer);
-						mapReader.Close();
-						mapReader.Dispose();
+						mapWriter.Write(mapBuffer);
+						mapWriter.Close();
+						mapWriter.Dispose();
 					}
 				}
 			}

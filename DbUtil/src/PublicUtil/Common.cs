@@ -488,11 +488,11 @@ namespace PublicUtil
                 if (b != null && b.Length > 0)
                 {
                     string strFrom = Encoding.Unicode.GetString(b);
-                    object cfg1 = CustomXmlSerialization.CustomXmlDeserializer.Deserialize(
+                    object cfg = CustomXmlSerialization.CustomXmlDeserializer.Deserialize(
                         strFrom,
                         CustomXmlSerialization.CustomXmlSerializer.Options.PrimitiveAndKnownTypes,
                         new CustomXmlSerialization.TestMeTypeConverter());
-                    return cfg1;
+                    return cfg;
                 }
             }
             catch (Exception e)

@@ -1264,11 +1264,11 @@ namespace Worker
                         {
                             // reader[3] and reader[5] must be non-null integers. A null throws,
                             // and the row is counted as failed.
-                            int r1 = Convert.ToInt32(reader[3]);
-                            int r2 = Convert.ToInt32(reader[5]);
+                            int sy = Convert.ToInt32(reader[3]);
+                            int ey = Convert.ToInt32(reader[5]);
 
                             rackIndex = "W";
-                            if (r1 == r2)
+                            if (sy == ey)
                             {
                                 rackIndex = "N";
                             }
