@@ -1645,8 +1645,8 @@ public partial class DbMigrate : Form
                             int idx = tableName.LastIndexOf("_");
                             if (idx >= 0 && idx < tableName.Length - 1)
                             {
-                                String day1 = tableName.Substring(idx + 1);
-                                if (PublicUtil.Common.IsInteger(day1))
+                                String tblSuffix = tableName.Substring(idx + 1);
+                                if (PublicUtil.Common.IsInteger(tblSuffix))
                                 {
                                     tableName = tableName.Substring(0, idx + 1);
                                 }
@@ -4145,24 +4145,24 @@ public partial class DbMigrate : Form
         others.Remove("CONVERT_END");
         while (this._running > 0)
 		{
-            string newly = null;
+            string packItem = null;
 			try
 			{
                 if (this._dataCompressQueue.Count > 0)
                 {
-                    if (this._dataCompressQueue.TryDequeue(out newly))
+                    if (this._dataCompressQueue.TryDequeue(out packItem))
 					{
-                        string type = newly.Substring(0,3);
-						string day = newly.Substring(3);
+                        string type = packItem.Substring(0,3);
+						string day = packItem.Substring(3);
 
-						string day8 = day.Replace("-", "");
-						string folder = String.Format("{0}{1}\\DATA_STAMPS_{1}.csv", _exportTo + eco_bak, day8);
+						string dayNoDash = day.Replace("-", "");
+						string stampFile = String.Format("{0}{1}\\DATA_STAMPS_{1}.csv", _exportTo + eco_bak, dayNoDash);
 					
 						// A day folder without a DATA_STAMPS file gets one before packing, holding
 						// a single row stamped at midnight of that day.
-						if (!System.IO.File.Exists(folder))
+						if (!System.IO.File.Exists(stampFile))
 						{
-							System.IO.StreamWriter writer = new System.IO.StreamWriter(folder, false, System.Text.Encoding.ASCII);
+							System.IO.StreamWriter writer = new System.IO.StreamWriter(stampFile, false, System.Text.Encoding.ASCII);
 							string middleContext = String.Format(",,\"{0} 00:00:00\",\"{0} 00:00:00\"", day);
 							writer.WriteLine(middleContext);
 							writer.Close();
@@ -4176,7 +4176,7 @@ public partial class DbMigrate : Form
                         }
                         MessageCenter.WriteLog(MessageCenter.LOGLEVEL_INFO, "    Package done, " + day);
 
-                        this.OnThreadDayPacked(day8);
+                        this.OnThreadDayPacked(dayNoDash);
                         _notifyForWorkers[0].Enqueue("Package done: " + day);
                     }
                 }
@@ -4198,9 +4198,9 @@ public partial class DbMigrate : Form
 			{
                 // The day is not recorded as packed, so the next run exports it again.
                 MessageCenter.WriteLog(MessageCenter.LOGLEVEL_INFO, "    Package failed: " + ex.Message);
-                if (newly != null && !(ex is ThreadAbortException))
+                if (packItem != null && !(ex is ThreadAbortException))
                 {
-                    PostUserLog(String.Format(getString("msgFailedDay"), PublicUtil.Common.GetDateString(newly.Substring(3).Replace("-", ""), true)));
+                    PostUserLog(String.Format(getString("msgFailedDay"), PublicUtil.Common.GetDateString(packItem.Substring(3).Replace("-", ""), true)));
                 }
 			}
 		}
