@@ -228,13 +228,13 @@ namespace DbUtil
             DataTable table = new DataTable();
             try
             {
-                List<string> list = new List<string>();
+                List<string> tableList = new List<string>();
                 connection = new OleDbConnection(dataConnecting);
                 connection.Open();
-                list = DbAPI.GetTableNameList(false, connection, "");
-                for (int i = 0; i < list.Count; i++)
+                tableList = DbAPI.GetTableNameList(false, connection, "");
+                for (int i = 0; i < tableList.Count; i++)
                 {
-                    string tableName = list[i];
+                    string tableName = tableList[i];
                     // A table whose count query throws adds nothing, and counting continues with
                     // the next table.
                     try

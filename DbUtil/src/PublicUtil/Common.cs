@@ -264,26 +264,26 @@ namespace PublicUtil
 
         public static long GetDriveTotalSize(string path, long baseOn = 0)
         {
-            string path2 = path;
+            string driveRoot = path;
 
-            path2 = path2.Replace("/", "\\");
+            driveRoot = driveRoot.Replace("/", "\\");
 
             // Cuts the path down to the root up to and including the first backslash, for example
             // "C:\\data\\x" becomes "C:\\". A relative path yields its first segment, which then
             // fails the Name check and returns -1.
-            int pos = path2.IndexOf("\\");
+            int pos = driveRoot.IndexOf("\\");
             if (pos >= 0)
-                path2 = path2.Substring(0, pos + 1);
+                driveRoot = driveRoot.Substring(0, pos + 1);
             // Where '/' separates, as on Linux, the root "\" is "/".
-            path2 = path2.Replace('\\', Path.DirectorySeparatorChar);
+            driveRoot = driveRoot.Replace('\\', Path.DirectorySeparatorChar);
 
-            if (string.IsNullOrEmpty(path2))
+            if (string.IsNullOrEmpty(driveRoot))
                 return 0;
 
-            DriveInfo drive = new DriveInfo(path2);
+            DriveInfo drive = new DriveInfo(driveRoot);
             // DriveInfo.Name is the root with a trailing backslash, so this rejects paths that
             // were not rooted at a drive letter.
-            if (drive.IsReady && drive.Name == path2)
+            if (drive.IsReady && drive.Name == driveRoot)
             {
                 // baseOn is a divisor for units, for example 1048576 for MB. Integer division
                 // truncates the result.
@@ -296,21 +296,21 @@ namespace PublicUtil
         }
         public static long GetDriveFreeSpace(string path, long baseOn = 0)
         {
-            string path2 = path;
+            string driveRoot = path;
 
-            path2 = path2.Replace("/", "\\");
+            driveRoot = driveRoot.Replace("/", "\\");
 
-            int pos = path2.IndexOf("\\");
+            int pos = driveRoot.IndexOf("\\");
             if (pos >= 0)
-                path2 = path2.Substring(0, pos + 1);
+                driveRoot = driveRoot.Substring(0, pos + 1);
             // Where '/' separates, as on Linux, the root "\" is "/".
-            path2 = path2.Replace('\\', Path.DirectorySeparatorChar);
+            driveRoot = driveRoot.Replace('\\', Path.DirectorySeparatorChar);
 
-            if (string.IsNullOrEmpty(path2))
+            if (string.IsNullOrEmpty(driveRoot))
                 return 0;
 
-            DriveInfo drive = new DriveInfo(path2);
-            if (drive.IsReady && drive.Name == path2)
+            DriveInfo drive = new DriveInfo(driveRoot);
+            if (drive.IsReady && drive.Name == driveRoot)
             {
                 if (baseOn > 0)
                     return drive.TotalFreeSpace / baseOn;
